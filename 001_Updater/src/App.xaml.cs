@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace Updater
+{
+    public partial class App : Application
+    {
+
+    }
+}

@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace TimelineEditor
+{
+	public class Packet:System.Object
+	{
+		public ushort Frame = 0;
+		public PacketTypes PacketType = PacketTypes.None;
+		public Resource Resource = null;
+
+		/// <summary>
+		/// Layout is one PacketType byte, then the resource bytes. Frame is not written, and
+		/// Resource must be set.
+		/// </summary>
+		public byte[] Serialize()
+		{
+			List<byte> ret = new List<byte>();
+			ret.Add((byte)PacketType);
+			ret.AddRange(Resource.Serialize());
+			return ret.ToArray();
+		}
+	}
+
+	public abstract class Resource : Object
+	{
+		public byte ResourceID;
+		public virtual byte[] Serialize()
+		{
+			return new byte[] { };
+		}
+	}
+
+	public class LEDResource : Resource
+	{
+		public byte R = 0;
+		public byte G = 0;
+		public byte B = 0;
+
+		public override byte[] Serialize()
+		{
+			// Black (0,0,0) writes only the ID, so the output is 1 or 4 bytes.
+			if (R == 0 && G == 0 && B == 0)
+				return new byte[] { ResourceID };
+			else
+				return new byte[] { ResourceID, R, G, B };
+		}
+	}
+
+	public class TriggerResource : Resource
+	{
+		public override byte[] Serialize()
+		{
+			return new byte[] { ResourceID };
+		}
+	}
+
+	public class DigitalResource : Resource
+	{
+		public override byte[] Serialize()
+		{
+			return new byte[] { ResourceID };
+		}
+	}
+
+	public class JoystickResource : Resource
+	{
+		public UInt16 Tween = 0;
+		public byte StartValue = 0;
+		public byte EndValue = 0;
+
+		public override byte[] Serialize()
+		{
+			List<byte> ret = new List<byte>();
+			ret.Add(ResourceID);
+			// All-zero movement writes only the ID. Otherwise 5 bytes are written: ID, Tween in
+			// BitConverter byte order, start, end.
+			if (Tween != 0 || StartValue != 0 || EndValue != 0)
+			{
+				ret.AddRange(BitConverter.GetBytes(Tween));
+				ret.Add(StartValue);
+				ret.Add(EndValue);
+			}
+			return ret.ToArray();
+		}
+	}
+}
