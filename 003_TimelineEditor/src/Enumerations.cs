@@ -11,7 +11,32 @@ namespace TimelineEditor
         HeadersMismatch,
         EndOfNotFound,
         LastVKM,
-        DisplayOnTimeLineEditorError
+        DisplayOnTimeLineEditorError,
+        FatalError
+    }
+
+    /// <summary>
+    /// Codes of TimelineEditorControl.ValidateVKM; they share one range with VKMHelper's and with
+    /// Errors, which CalnoRel casts them to.
+    /// </summary>
+    public enum VKMValidation
+    {
+        VKM_OK = (int)Errors.None,
+        VKM_VALID_DONT_HAVE_EOF = (int)Errors.EndOfNotFound,
+        VKM_INVALID_FILE = (int)Errors.DisplayOnTimeLineEditorError,
+        VKM_INVALID_FILE_FORMAT = (int)Errors.FatalError,
+        VKM_INVALID_HEADER_SIZE = (int)Errors.FatalError
+    }
+
+    /// <summary>
+    /// StickButtonControl.Mode values: both axes, X only, Y only, no output.
+    /// </summary>
+    public enum JoystickAxisMode : byte
+    {
+        XY = 1,
+        X = 2,
+        Y = 3,
+        None = 4
     }
     /// <summary>
     /// Values from FrameMarker up count from 0; EndOfMacro is fixed at 255.
@@ -26,6 +51,10 @@ namespace TimelineEditor
         LEDOutputValue,
         LEDOutputOff,
         EndOfMacro = 255,
+        /// <summary>
+        /// Not yet set; no file byte has this value.
+        /// </summary>
+        None = 254
 
     }
 

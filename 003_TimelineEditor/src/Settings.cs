@@ -8,5 +8,10 @@ namespace TimelineEditor
         /// Timeline pixels per frame; Dot divides its edge positions by this to get frame numbers.
         /// </summary>
         public const int OneDivision = 10;
+
+        /// <summary>
+        /// Height of every timeline row and of its row header.
+        /// </summary>
+        public const double RowHeight = 40;
     }
 }
