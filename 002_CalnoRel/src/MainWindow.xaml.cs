@@ -87,18 +87,18 @@ namespace CalnoRel
             gp.gamepadImageName = HardwareIDs["1111"].Path;
 
             var allButtonsDictionary = Utils.ButtonsEnumToDictionary<Buttons, string>();
-            allButtonsDictionary.Remove(Buttons.LogoButton);
-            allButtonsDictionary.Remove(Buttons.DPadLeft);
-            allButtonsDictionary.Remove(Buttons.DPadRight);
-            allButtonsDictionary.Remove(Buttons.DPadUp);
+            allButtonsDictionary.Remove(Buttons.GuideButton);
+            allButtonsDictionary.Remove(Buttons.DpadLEFT);
+            allButtonsDictionary.Remove(Buttons.DpadRIGHT);
+            allButtonsDictionary.Remove(Buttons.DpadUP);
             allButtonsDictionary.Remove(Buttons.LED1);
             allButtonsDictionary.Remove(Buttons.LED2);
             allButtonsDictionary.Remove(Buttons.LED3);
             allButtonsDictionary.Remove(Buttons.LED4);
-            allButtonsDictionary.Remove(Buttons.LeftThumbstickLeft);
-            allButtonsDictionary.Remove(Buttons.LeftThumbstickUp);
-            allButtonsDictionary.Remove(Buttons.LeftThumbstickDown);
-            allButtonsDictionary.Remove(Buttons.LeftThumbstickRight);
+            allButtonsDictionary.Remove(Buttons.LeftStickXaxis);
+            allButtonsDictionary.Remove(Buttons.LeftStickYaxis);
+            allButtonsDictionary.Remove(Buttons.RightStickXaxis);
+            allButtonsDictionary.Remove(Buttons.RightStickYaxis);
             // The toggle, reassign and macro-recording lists share this one dictionary instance,
             // so removing an entry from one removes it from all three.
             this.togglePopupButtonsDictionary = allButtonsDictionary;
@@ -112,7 +112,7 @@ namespace CalnoRel
             this.btnMacroRecordingPopupButtonSelectorComboBox.DataContext = this.macroRecordingPopupButtonsDictionary;
 
             this.togglePopupLedsDictionary = new Dictionary<Buttons, string>();
-            this.togglePopupLedsDictionary.Add(Buttons.FakeLEDIndicator, "LED Indicator");
+            this.togglePopupLedsDictionary.Add(Buttons.None, "LED Indicator");
             this.togglePopupLedsDictionary.Add(Buttons.LED1, UIHelper.ButtonsText[Buttons.LED1].Long);
             this.togglePopupLedsDictionary.Add(Buttons.LED2, UIHelper.ButtonsText[Buttons.LED2].Long);
             this.togglePopupLedsDictionary.Add(Buttons.LED3, UIHelper.ButtonsText[Buttons.LED3].Long);
@@ -176,7 +176,7 @@ namespace CalnoRel
             mainPage.IsSelected = true;
 
             var vkmState = TimeLineEditorControl.ValidateVKM(encryptedVkm);
-            if (vkmState != (int)Errors.NoError)
+            if (vkmState != (int)Errors.None)
             {
                 UIHelper.ProcessVKMError((Errors)vkmState);
                 return;
@@ -360,7 +360,7 @@ namespace CalnoRel
             uint ulSize = 4096;
             // Any starting value other than Unexpected_end_file would do; this one only makes the
             // loop body run at least once.
-            int vkmState = (int) Errors.EOF;
+            int vkmState = (int) Errors.EndOfNotFound;
             long rest = 0;
             uint size = ulSize;
             uint pulSizeRead = 0;
@@ -375,7 +375,7 @@ namespace CalnoRel
 
             myGPControl.RecordedVkmStream = null;
 
-            while ((Errors) vkmState != Errors.Unexpected_end_file)
+            while ((Errors) vkmState != Errors.LastVKM)
             {
                 cMacroRead = new byte[ulSize];
                 size = ulSize;
@@ -398,7 +398,7 @@ namespace CalnoRel
                 // to them, so a macro spanning a block boundary is validated once enough blocks
                 // have arrived.
                 vkmState = VKMHelper.ValidateVKMBody(list.ToArray(), ref rest);
-                if ((Errors)vkmState == Errors.NoError)
+                if ((Errors)vkmState == Errors.None)
                 {
                     // Save 1st macro
                     recordedVkm = list.Take((int)rest).ToArray();
@@ -840,9 +840,9 @@ namespace CalnoRel
             Brush LEDRectangleSelectedBorderBrush = (Brush)brushConverter.ConvertFromString("Black");
             Brush LEDRectangleBackground = (Brush)this.FindResource("LEDRectangleBackground");
             var selectedItem = (KeyValuePair<Buttons, string>)comboBox.SelectedItem;
-            // FakeLEDIndicator means no specific LED: all four rectangles return to the default
+            // None means no specific LED: all four rectangles return to the default
             // fill with no border.
-            if (selectedItem.Key == Buttons.FakeLEDIndicator)
+            if (selectedItem.Key == Buttons.None)
             {
                 this.LED1SelectedRectangle.Fill = LEDRectangleBackground;
                 this.LED1SelectedRectangle.Stroke = null;
@@ -901,7 +901,7 @@ namespace CalnoRel
         private void togglePopupButtonOk_Click(object sender, RoutedEventArgs e)
         {
             var hoveredTooltip = Application.Current.Properties["HoveredTooltip"] as GPButtonTooltip;
-            if (((KeyValuePair<Buttons, string>)this.togglePopupButtonSelectorComboBox.SelectedItem).Key == Buttons.FakeLEDIndicator)
+            if (((KeyValuePair<Buttons, string>)this.togglePopupButtonSelectorComboBox.SelectedItem).Key == Buttons.None)
             {
                 return; // You can't bind Led to Led
             }
@@ -934,7 +934,7 @@ namespace CalnoRel
 
         private void btnReassignPopupButtonOk_Click(object sender, RoutedEventArgs e)
         {
-            if (((KeyValuePair<Buttons, string>)this.btnReassignPopupButtonSelectorComboBox.SelectedItem).Key == Buttons.FakeLEDIndicator)
+            if (((KeyValuePair<Buttons, string>)this.btnReassignPopupButtonSelectorComboBox.SelectedItem).Key == Buttons.None)
             {
                 return; // You can't bind Led to Led
             }
@@ -960,7 +960,7 @@ namespace CalnoRel
 
         private void btnMacroRecordingPopupButtonOk_Click(object sender, RoutedEventArgs e)
         {
-            if (((KeyValuePair<Buttons, string>)this.btnMacroRecordingPopupButtonSelectorComboBox.SelectedItem).Key == Buttons.FakeLEDIndicator)
+            if (((KeyValuePair<Buttons, string>)this.btnMacroRecordingPopupButtonSelectorComboBox.SelectedItem).Key == Buttons.None)
             {
                 return; // You can't bind Led to Led
             }

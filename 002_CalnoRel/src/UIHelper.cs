@@ -428,25 +428,25 @@ namespace CalnoRel
             String errStr = "";
             switch (error)
             {
-                case Errors.WrongFileVersion:
+                case Errors.VersionMismatch:
                     errStr = "VKM file has wrong version.";
                     break;
-                case Errors.BadMacroSpeed:
+                case Errors.BadSpeedMultiplier:
                     errStr = "VKM file has bad speed multiplier.";
                     break;
-                case Errors.WrongMacroSize:
+                case Errors.MacroDataSizeMismatch:
                     errStr = "VKM file has wrong size of macro data.";
                     break;
-                case Errors.WrongHeader:
+                case Errors.HeadersMismatch:
                     errStr = "VKM file has wrong header.";
                     break;
-                case Errors.DisplayWithErrors:
+                case Errors.DisplayOnTimeLineEditorError:
                     errStr = "VKM file is displayed with errors.";
                     break;
                 case Errors.FatalError:
                     errStr = "Bad VKM file.";
                     break;
-                case Errors.FileIsEmpty:
+                case Errors.LastVKM:
                     errStr = "Empty VKM file.";
                     break;
             }
@@ -502,10 +502,10 @@ namespace CalnoRel
                     { TimelineEditor.Buttons.RightStickXaxis, new ButtonInfo {System="RightStickXaxis", Short="RSX", Long="Right Stick X Axis"} },
                     { TimelineEditor.Buttons.RightStickYaxis, new ButtonInfo {System="RightStickYaxis", Short="RSY", Long="Right Stick Y Axis"} },
                     { /* LEDs */
-                    TimelineEditor.Buttons.Led1, new ButtonInfo {System="LED1", Short="LED1", Long="LED 1"} },
-                    { TimelineEditor.Buttons.Led2, new ButtonInfo {System="LED2", Short="LED2", Long="LED 2"} },
-                    { TimelineEditor.Buttons.Led3, new ButtonInfo {System="LED3", Short="LED3", Long="LED 3"} },
-                    { TimelineEditor.Buttons.Led4, new ButtonInfo {System="LED4", Short="LED4", Long="LED 4"} },
+                    TimelineEditor.Buttons.LED1, new ButtonInfo {System="LED1", Short="LED1", Long="LED 1"} },
+                    { TimelineEditor.Buttons.LED2, new ButtonInfo {System="LED2", Short="LED2", Long="LED 2"} },
+                    { TimelineEditor.Buttons.LED3, new ButtonInfo {System="LED3", Short="LED3", Long="LED 3"} },
+                    { TimelineEditor.Buttons.LED4, new ButtonInfo {System="LED4", Short="LED4", Long="LED 4"} },
                    };
     }
 }

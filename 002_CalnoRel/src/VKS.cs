@@ -69,7 +69,7 @@ namespace CalnoRel
             // The first 4096 bytes hold the file header and each enabled page takes 4096 more, so
             // with 1 page the library starts at 8192. An empty library has its free space starting
             // at the same address.
-            this._header.address_library = VKS_PAGE_SIZE + _header.num_pages_enabled * VKS_PAGE_SIZE;
+            this._header.address_library = (uint)(VKS_PAGE_SIZE + _header.num_pages_enabled * VKS_PAGE_SIZE);
             this._header.address_free_space = this._header.address_library;
             VKMLibrarySize = 0;
         }
@@ -275,32 +275,32 @@ namespace CalnoRel
             Utils.InitializeArray(ref page_led_color, (byte)255);
             Utils.InitializeArray(ref modes, ulong.MaxValue);
 
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_1               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_2               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.SyncButton               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.LeftBumper               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
 
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_3               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_4               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_5               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_6               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_7               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_8               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_9               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_10              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_11              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.LeftStick               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.RightStick               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.RightBumper               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.ButtonX               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.ButtonY               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.ButtonB               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.ButtonA               ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.DpadDOWN              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.LeftTacSwitch1              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
                 
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_12              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.LeftTacSwitch2              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
 
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_13              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.LeftTacSwitch3              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
             
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_17             ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.RightTacSwitch1             ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
 
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_18              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_19              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_20              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_21              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.RightTacSwitch2              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.RightTacSwitch3              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.StartButton              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.BackButton              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
 
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_22              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
-            SerializeTooltipState(Page.PageStates[Buttons.BUTTON_23              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.LeftTrigger              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
+            SerializeTooltipState(Page.PageStates[Buttons.RightTrigger              ], ref button_function, ref button_function_data_1, ref button_function_data_2, ref button_function_data_3, ref page_led_color, ref modes);
 
             //LED page colors
             SolidColorBrush brush = (SolidColorBrush)Page.PageColor;
@@ -473,7 +473,7 @@ namespace CalnoRel
                                 // by subtracting the header page and the enabled pages. With 1
                                 // page, 8792 - 8192 = 600. This reads _header.num_pages_enabled,
                                 // so the header must be loaded before pages are deserialized.
-                                PageState.VkmOffset = Utils.CreateInt(button_function_data_1[i], button_function_data_2[i]) - (VKS_PAGE_SIZE + _header.num_pages_enabled * VKS_PAGE_SIZE);
+                                PageState.VkmOffset = (uint)(Utils.CreateInt(button_function_data_1[i], button_function_data_2[i]) - (VKS_PAGE_SIZE + _header.num_pages_enabled * VKS_PAGE_SIZE));
 
                                 // Get VKM and set its button ID, too.
                                 var VKMb = GetVkmAndSetButtonId(PageState.VkmOffset, (Buttons)i);

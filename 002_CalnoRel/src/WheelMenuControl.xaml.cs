@@ -311,7 +311,7 @@ namespace CalnoRel
                     }
 
                     Int32 error = window.TimeLineEditorControl.ValidateVKM(stream);
-                    if (error == (Int32)Errors.Error_NoError)
+                    if (error == (Int32)Errors.None)
                     {
                         // Get access to the HoveredTooltip.
                         GPButtonTooltip tooltip = Application.Current.Properties["HoveredTooltip"] as GPButtonTooltip;
@@ -366,7 +366,7 @@ namespace CalnoRel
                 {
                     // Assigned.
                     Int32 error = window.TimeLineEditorControl.ProcessVKM(window.aVKS.GetVkm(tooltip.State.VkmOffset).Data, true);
-                    if (error != (Int32)Errors.Error_NoError)
+                    if (error != (Int32)Errors.None)
                     {
                         // Whoops.
                         UIHelper.ProcessVKMError((Errors)error);
@@ -387,7 +387,7 @@ namespace CalnoRel
                 if (window.myGPControl.RecordedVkmStream != null && (window.myGPControl.RecordedVkmStream.Length > 0))
                 {
                     Int32 error = window.TimeLineEditorControl.ProcessVKM(window.myGPControl.RecordedVkmStream, false);
-                    if (error != (Int32)Errors.Error_NoError)
+                    if (error != (Int32)Errors.None)
                     {
                         // Whoops.
                         UIHelper.ProcessVKMError((Errors)error);
@@ -417,21 +417,21 @@ namespace CalnoRel
                 // matching ItemsSource entry. If none matches, SelectedItem stays null and the
                 // defaults below apply.
                 window.togglePopupButtonSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(tooltip.State.ActionButtonId, UIHelper.ButtonsText[tooltip.State.ActionButtonId].Long);
-                // BUTTON_INVALID has no LED text lookup, so it shows "LED Indicator" and must
+                // None has no LED text lookup, so it shows "LED Indicator" and must
                 // match the placeholder entry's text exactly.
-                window.togglePopupledSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(tooltip.State.LedId, (tooltip.State.LedId == Buttons.BUTTON_INVALID ? "LED Indicator" : UIHelper.ButtonsText[tooltip.State.LedId].Long));
+                window.togglePopupledSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(tooltip.State.LedId, (tooltip.State.LedId == Buttons.None ? "LED Indicator" : UIHelper.ButtonsText[tooltip.State.LedId].Long));
 
                 // Default buttons.
                 if (window.togglePopupButtonSelectorComboBox.SelectedItem == null)
                 {
                     // None.
-                    window.togglePopupButtonSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(Buttons.BUTTON_INVALID, UIHelper.ButtonsText[Buttons.BUTTON_INVALID].Long);
+                    window.togglePopupButtonSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(Buttons.None, UIHelper.ButtonsText[Buttons.None].Long);
                 }
                 // The LED filter casts SelectedItem without a null check, so a selection must
                 // exist before the filter is assigned below.
                 if (window.togglePopupledSelectorComboBox.SelectedItem == null)
                 {
-                    window.togglePopupledSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(Buttons.BUTTON_INVALID, "LED Indicator");
+                    window.togglePopupledSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(Buttons.None, "LED Indicator");
                 }
 
                 ICollectionView view = CollectionViewSource.GetDefaultView(window.togglePopupButtonSelectorComboBox.ItemsSource);
@@ -468,9 +468,9 @@ namespace CalnoRel
             MainWindow window = Application.Current.MainWindow as MainWindow;
 
             var item = (KeyValuePair<Buttons, String>)value;
-            // Only BUTTON_INVALID skips the dictionary lookup; any other key in the list must
+            // Only None skips the dictionary lookup; any other key in the list must
             // exist in GPButtonTooltipsDictionary, or the indexer throws.
-            if (item.Key == Buttons.BUTTON_INVALID || (window.myGPControl.GPButtonTooltipsDictionary[item.Key].State.StateId == TooltipStatesId.MacroAssigned))
+            if (item.Key == Buttons.None || (window.myGPControl.GPButtonTooltipsDictionary[item.Key].State.StateId == TooltipStatesId.MacroAssigned))
             {
                 return true;
             }
@@ -490,8 +490,8 @@ namespace CalnoRel
             foreach (KeyValuePair<Buttons, GPButtonTooltip> kvp in window.myGPControl.GPButtonTooltipsDictionary)
             {
                 // An LED already used by any button is hidden, unless it is the current selection,
-                // so the button's own LED stays listed. BUTTON_INVALID is never hidden.
-                if (kvp.Value.State.LedId == item.Key && (item.Key != Buttons.BUTTON_INVALID))
+                // so the button's own LED stays listed. None is never hidden.
+                if (kvp.Value.State.LedId == item.Key && (item.Key != Buttons.None))
                 {
                     // This led is taken.
                     if (((KeyValuePair<Buttons, String>)window.togglePopupledSelectorComboBox.SelectedItem).Key != item.Key)
@@ -519,7 +519,7 @@ namespace CalnoRel
                 if (window.btnReassignPopupButtonSelectorComboBox.SelectedItem == null)
                 {
                     // None.
-                    window.btnReassignPopupButtonSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(Buttons.BUTTON_INVALID, UIHelper.ButtonsText[Buttons.BUTTON_INVALID].Long);
+                    window.btnReassignPopupButtonSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(Buttons.None, UIHelper.ButtonsText[Buttons.None].Long);
                 }
 
                 ICollectionView view = CollectionViewSource.GetDefaultView(window.btnReassignPopupButtonSelectorComboBox.ItemsSource);
@@ -547,21 +547,21 @@ namespace CalnoRel
 
             var item = (KeyValuePair<Buttons, String>)value;
             // Fixed set of buttons offered as reassignment targets, plus the "none" entry.
-            if (item.Key == Buttons.BUTTON_INVALID||
-                item.Key == Buttons.BUTTON_A||
-                item.Key == Buttons.BUTTON_B||
-                item.Key == Buttons.BUTTON_C||
-                item.Key == Buttons.BUTTON_D||
-                item.Key == Buttons.BUTTON_HOT1|| 
-                item.Key == Buttons.BUTTON_HOT2||
-                item.Key == Buttons.BUTTON_PEDAL1||
-                item.Key == Buttons.BUTTON_PEDAL2||
-                item.Key == Buttons.BUTTON_LEFT1||
-                item.Key == Buttons.BUTTON_LEFT2||
-                item.Key == Buttons.BUTTON_RIGHT1 ||
-                item.Key == Buttons.BUTTON_RIGHT2||
-                item.Key == Buttons.BUTTON_RIGHT3||
-                item.Key == Buttons.BUTTON_RIGHT4)
+            if (item.Key == Buttons.None||
+                item.Key == Buttons.ButtonA||
+                item.Key == Buttons.ButtonB||
+                item.Key == Buttons.ButtonX||
+                item.Key == Buttons.ButtonY||
+                item.Key == Buttons.StartButton|| 
+                item.Key == Buttons.BackButton||
+                item.Key == Buttons.LeftTrigger||
+                item.Key == Buttons.RightTrigger||
+                item.Key == Buttons.LeftBumper||
+                item.Key == Buttons.LeftStick||
+                item.Key == Buttons.RightBumper ||
+                item.Key == Buttons.RightStick||
+                item.Key == Buttons.SyncButton||
+                item.Key == Buttons.DpadDOWN)
             {
                 return true;
             }
@@ -584,7 +584,7 @@ namespace CalnoRel
                 if (window.btnMacroRecordingPopupButtonSelectorComboBox.SelectedItem == null)
                 {
                     // None.
-                    window.btnMacroRecordingPopupButtonSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(Buttons.BUTTON_INVALID, UIHelper.ButtonsText[Buttons.BUTTON_INVALID].Long);
+                    window.btnMacroRecordingPopupButtonSelectorComboBox.SelectedItem = new KeyValuePair<Buttons, String>(Buttons.None, UIHelper.ButtonsText[Buttons.None].Long);
                 }
 
                 ICollectionView view = CollectionViewSource.GetDefaultView(window.btnMacroRecordingPopupButtonSelectorComboBox.ItemsSource);
@@ -619,7 +619,7 @@ namespace CalnoRel
             var item = (KeyValuePair<Buttons, String>)value;
             // Lists buttons that are clear or already play back a recording. The hovered button
             // itself is always excluded, so it cannot target itself.
-            if (item.Key == Buttons.BUTTON_INVALID ||
+            if (item.Key == Buttons.None ||
                 window.myGPControl.GPButtonTooltipsDictionary[item.Key].State.StateId == TooltipStatesId.Clear ||
                 window.myGPControl.GPButtonTooltipsDictionary[item.Key].State.StateId == TooltipStatesId.RecordedMacroPlayback)
             {
