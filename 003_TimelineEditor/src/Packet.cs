@@ -12,14 +12,14 @@ namespace TimelineEditor
 		public Resource Resource = null;
 
 		/// <summary>
-		/// Layout is one PacketType byte, then the resource bytes. Frame is not written, and
-		/// Resource must be set.
+		/// Layout is one PacketType byte, then the resource bytes; an LED off packet carries only
+		/// the ID, as the reader takes it. Frame is not written, and Resource must be set.
 		/// </summary>
 		public byte[] Serialize()
 		{
 			List<byte> ret = new List<byte>();
 			ret.Add((byte)PacketType);
-			ret.AddRange(Resource.Serialize());
+			ret.AddRange(PacketType == PacketTypes.LEDOutputOff ? new byte[] { Resource.ResourceID } : Resource.Serialize());
 			return ret.ToArray();
 		}
 	}
@@ -41,11 +41,7 @@ namespace TimelineEditor
 
 		public override byte[] Serialize()
 		{
-			// Black (0,0,0) writes only the ID, so the output is 1 or 4 bytes.
-			if (R == 0 && G == 0 && B == 0)
-				return new byte[] { ResourceID };
-			else
-				return new byte[] { ResourceID, R, G, B };
+			return new byte[] { ResourceID, R, G, B };
 		}
 	}
 

@@ -196,6 +196,7 @@ namespace TimelineEditor
             pdc.MouseMove += new MouseEventHandler(pdc_MouseMove);
             pdc.MouseLeftButtonDown += new MouseButtonEventHandler(pdc_MouseLeftButtonDown);
             pdc.MouseLeftButtonUp += new MouseButtonEventHandler(pdc_MouseLeftButtonUp);
+            pdc.xHeight = pdc.xWidth = 17;
             AddPointDot(pdc, 0, 75, 75, -1, false);
 
             if (byFrames)
@@ -635,8 +636,8 @@ namespace TimelineEditor
                     {
                         if (item.Name != pointDot.Name && item.Rotate == -1)
                         {
-                            item.X = 0;
-                            item.Y = 75;
+                            item.X = 75;
+                            item.Y = 0;
                             item.Rotate = 0;
                         }
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 
 namespace TimelineEditor
 {
@@ -11,7 +12,17 @@ namespace TimelineEditor
 	{
 		public static byte DedaultValue = 255;
 		public static DependencyProperty BackgroundImageNameProperty =
-			DependencyProperty.Register("BackgroundImageName", typeof(string), typeof(StickButtonControl));
+			DependencyProperty.Register("BackgroundImageName", typeof(string), typeof(StickButtonControl),
+				new PropertyMetadata(new PropertyChangedCallback(BackgroundImageNamePropertyChanged)));
+
+		/// <summary>
+		/// Shows the image of that name, built into this assembly as a Resource.
+		/// </summary>
+		private static void BackgroundImageNamePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			((StickButtonControl)d).BackgroundImage.Source = new BitmapImage(
+				new Uri("pack://application:,,,/TimelineEditor;component/" + ((string)e.NewValue).Replace('\\', '/')));
+		}
 
 		/// <summary>
 		/// Setting Mode to this starting value does nothing, so the initial BackgroundImageName

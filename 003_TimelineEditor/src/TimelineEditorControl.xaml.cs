@@ -136,8 +136,7 @@ namespace TimelineEditor
 
         /// <summary>
         /// Returns a VKMValidation code as an int. The header occupies the first 512 bytes and the
-        /// body is whatever follows it. this.header is replaced only when both the header and the
-        /// body pass, so a failed check leaves the current header unchanged.
+        /// body is whatever follows it. Only a check: the editor's header is left as it is.
         /// </summary>
         public int ValidateVKM(byte[] vkmFile)
         {
@@ -182,11 +181,6 @@ namespace TimelineEditor
                 ret = (int)VKMValidation.VKM_OK;
             }
 
-            if (ret == (int)VKMValidation.VKM_OK)
-            {
-                header = vKMHeader;
-            }
-
             return ret;
         }
 
@@ -199,6 +193,12 @@ namespace TimelineEditor
             IsOpenedFromLibrary = OpenedFromLibrary;
 
             ClearAllMarkers();
+            // The segment guards start afresh for every load, whether or not the last one failed.
+            joystickLastLeftFrame = -1;
+            joystickLastRightFrame = -1;
+            triggerLastLeftFrame = -1;
+            triggerLastRightFrame = -1;
+            dpadLastFrame = -1;
 
             int ret = ValidateVKM(vkmFile);
 
@@ -206,6 +206,7 @@ namespace TimelineEditor
             {
                 return ret;
             }
+            header.DeSerialize(vkmFile);
 
             //cool now processing
             if ((header.JoystickAxisModes & VKMHeader.LEFT_STICK_BOTH_AXIS_BITMASK) == VKMHeader.LEFT_STICK_BOTH_AXIS_BITMASK)
@@ -444,13 +445,6 @@ namespace TimelineEditor
             {
                 return (int)VKMValidation.VKM_INVALID_FILE;
             }
-            // The segment guards are reset only on success. A load that fails partway leaves them
-            // set, which can suppress drawing on the next load until a successful one resets them.
-            joystickLastLeftFrame = -1;
-            joystickLastRightFrame = -1;
-            triggerLastLeftFrame = -1;
-            triggerLastRightFrame = -1;
-            dpadLastFrame = -1;
             return (int)VKMValidation.VKM_OK;
         }
         //#####################################################################################
@@ -773,8 +767,7 @@ namespace TimelineEditor
 
         private void DrawLEDMarkers(SortedList frames, ref ColorMarkers markers, ushort currentFrame, Packet firstPacket)
         {
-            // The LED search starts strictly after the on frame, so an off packet on the same
-            // frame does not end the marker. The digital search allows an equal frame.
+            // As for digital markers, an off packet in the on frame ends a one-frame marker.
             Packet offPacket = GetLEDOffPacket(frames, currentFrame, firstPacket, PacketTypes.LEDOutputOff);
 
             if (offPacket != null)
@@ -1025,7 +1018,7 @@ namespace TimelineEditor
         {
             foreach (DictionaryEntry item in frames)
             {
-                if (ushort.Parse(item.Key.ToString()) > currentFrame)
+                if (ushort.Parse(item.Key.ToString()) >= currentFrame)
                 {
                     List<Packet> packets = (List<Packet>)item.Value;
 
@@ -1050,7 +1043,7 @@ namespace TimelineEditor
             VKMPropertiesPopup.ResetPopup();
             header.Version = 1;
             header.SpeedMultiplier = VKMPropertiesPopup.SpeedMultiplier;
-            header.Date = VKMPropertiesPopup.Created.ToString("MM/dd/yyyy");
+            header.Date = VKMPropertiesPopup.Created.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
             header.Author = VKMPropertiesPopup.Author;
             header.FileName = VKMPropertiesPopup.FileName;
             header.Comments = VKMPropertiesPopup.Comments;
@@ -1092,6 +1085,11 @@ namespace TimelineEditor
 
         private void UpdateWidth(double newWidth)
         {
+            if (myScaleControl != null)
+            {
+                this.myScaleControl.xWidth = newWidth;
+            }
+
             if (JoystickLeft != null)
             {
                 // A stick row holds two inner layers, Dots and PointDots, and both must match the
@@ -1266,7 +1264,7 @@ namespace TimelineEditor
             if (((VKMProperties)sender).IsSaved == true)
             {
                 header.SpeedMultiplier = VKMPropertiesPopup.SpeedMultiplier;
-                header.Date = VKMPropertiesPopup.Created.ToString("MM/dd/yyyy");
+                header.Date = VKMPropertiesPopup.Created.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                 header.Author = VKMPropertiesPopup.Author;
                 header.FileName = VKMPropertiesPopup.FileName;
                 header.Comments = VKMPropertiesPopup.Comments;
@@ -1294,9 +1292,8 @@ namespace TimelineEditor
         public void ShowVKMSettingsPopup()
         {
             VKMPropertiesPopup.SpeedMultiplier = header.SpeedMultiplier;
-            // The date is stored as "MM/dd/yyyy" but parsed with the current thread culture, which
-            // GetVKM sets to en-US.
-            VKMPropertiesPopup.Created = DateTime.Parse(header.Date);
+            // The date is stored as "MM/dd/yyyy" in the invariant culture and read back in it.
+            VKMPropertiesPopup.Created = DateTime.Parse(header.Date, CultureInfo.InvariantCulture);
             VKMPropertiesPopup.Author = header.Author;
             VKMPropertiesPopup.FileName = header.FileName;
             VKMPropertiesPopup.Comments = header.Comments;

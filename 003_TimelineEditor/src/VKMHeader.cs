@@ -11,7 +11,7 @@ namespace TimelineEditor
 		public const int HeaderSize = 512;
 
 		public byte Version = 1;
-		public string Date = String.Format("{0:MM/dd/yyyy}", DateTime.Now);
+		public string Date = DateTime.Now.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 		public string DeviceCaptureID = string.Empty;
 		public float SpeedMultiplier = 1.0f;
 		public UInt32 MacroDataSize = 0;

@@ -283,13 +283,13 @@ namespace TimelineEditor
             {
                 // Exact floating comparison: 45.0 matches, 45.5 does not.
                 if (angle == 45)
-                    array = new byte[] { (byte)Buttons.DpadUP, (byte)Buttons.DpadLEFT };
+                    array = new byte[] { (byte)Buttons.DpadUP, (byte)Buttons.DpadRIGHT };
                 else if (angle == 135)
-                    array = new byte[] { (byte)Buttons.DpadLEFT, (byte)Buttons.DpadDOWN };
+                    array = new byte[] { (byte)Buttons.DpadRIGHT, (byte)Buttons.DpadDOWN };
                 else if (angle == 225)
-                    array = new byte[] { (byte)Buttons.DpadDOWN, (byte)Buttons.DpadRIGHT };
+                    array = new byte[] { (byte)Buttons.DpadDOWN, (byte)Buttons.DpadLEFT };
                 else if (angle == 315)
-                    array = new byte[] { (byte)Buttons.DpadRIGHT, (byte)Buttons.DpadUP };
+                    array = new byte[] { (byte)Buttons.DpadLEFT, (byte)Buttons.DpadUP };
             }
             else array = new byte[] { (byte)tmpButton };
             return array;
