@@ -25,7 +25,7 @@ namespace CalnoRel
 
             App app = new App();
             app.InitializeComponent();
-            app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            app.ShutdownMode = ShutdownMode.OnMainWindowClose;
             app.Run();
         }
 

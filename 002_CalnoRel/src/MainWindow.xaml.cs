@@ -134,7 +134,7 @@ namespace CalnoRel
             dTimer.Interval = new TimeSpan(0, 0, 5);
             dTimer.Start();
 
-            aUpdater = new Updater(@"http://updates.example/downloads/app/updater.php?version", "http://updates.example", Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\updater.exe", 5000);
+            aUpdater = new Updater(@"http://updates.example/downloads/app/updater.php?version", "http://updates.example", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\updater.exe", 5000);
 
             ModalDialog.SetParent(this.myTabPanel);
 
@@ -210,7 +210,7 @@ namespace CalnoRel
 
         private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
-            var pathBuilder = new StringBuilder();
+            var pathBuilder = new StringBuilder(256);
 
             var bRes = HIDInterfaceWrapper.GetHIDDevice(pathBuilder);
 
@@ -226,7 +226,7 @@ namespace CalnoRel
                 HIDInterfaceWrapper.UnLock(0x0CA93586);
 
                 HardwareDescription hardwareDescription = new HardwareDescription();
-                var sbHardwareId = new StringBuilder();
+                var sbHardwareId = new StringBuilder(256);
                 bRes = HIDInterfaceWrapper.GetHardWareID(sbHardwareId);
                 if (HardwareIDs.TryGetValue(sbHardwareId.ToString(), out hardwareDescription))
                 {
@@ -272,9 +272,6 @@ namespace CalnoRel
                 
                 SyncPopup.Text = "Retrieving the macros from your controller, please wait";
                 SyncPopup.Visibility = Visibility.Visible;
-                // The library is emptied before the worker starts, so a failed import leaves no
-                // macros from the previous file.
-                aVKS.VkmLibrary.Clear();
                 Thread getMacroThread = new Thread(GetMacros);
                 getMacroThread.Start();
             }
@@ -324,12 +321,14 @@ namespace CalnoRel
                 return;
             }
 
-            // Fill Header & basic macro info structures
-            aVKS._header.Deserialize(cMacroRead);
+            // The device's header tells the image size; the library's own header is replaced only
+            // once the image has passed validation (ParseVKSStream).
+            var deviceHeader = new VKSHeader();
+            deviceHeader.Deserialize(cMacroRead);
 
             // Read rest macros
-            cMacroRead = new byte[aVKS._header.address_free_space];
-            ulSize = aVKS._header.address_free_space;
+            cMacroRead = new byte[deviceHeader.address_free_space];
+            ulSize = deviceHeader.address_free_space;
             pulSizeRead = ulAddress = 0;
             bRes = HIDInterfaceWrapper.GetMacro(ref ulAddress, ref ulSize, cMacroRead, ref pulSizeRead);
             if (!bRes)
@@ -342,7 +341,7 @@ namespace CalnoRel
 
             // Recorded macros live after address_free_space, so this runs only after the header
             // has been deserialized.
-            GetRecorderMacros();
+            GetRecorderMacros(deviceHeader.address_free_space);
 
             // Initialize structures
             Dispatcher.BeginInvoke(new ImportExportDelegate(UpdateSyncPopup), new object[] { false, bRes, cMacroRead });
@@ -350,22 +349,21 @@ namespace CalnoRel
 
         /// <summary>
         /// Reads the device's recorded-macro area, which starts at address_free_space, in 4096-byte
-        /// blocks until the validator reports Unexpected_end_file. Each complete macro found
+        /// blocks until the validator reports LastVKM (an empty body). Each complete macro found
         /// replaces the previous one, so only the last valid macro survives. It is wrapped in a
         /// VKMHeader named "recorded.vkm" and handed to myGPControl. A failed read leaves
         /// RecordedVkmStream null.
         /// </summary>
-        void GetRecorderMacros()
+        void GetRecorderMacros(uint ulAddress)
         {
             uint ulSize = 4096;
-            // Any starting value other than Unexpected_end_file would do; this one only makes the
+            // Any starting value other than LastVKM would do; this one only makes the
             // loop body run at least once.
             int vkmState = (int) Errors.EndOfNotFound;
             long rest = 0;
             uint size = ulSize;
             uint pulSizeRead = 0;
             byte[] cMacroRead = new byte[ulSize];
-            uint ulAddress = aVKS._header.address_free_space;
 
             var list = new List<byte>();
             var recordedVkm = new byte[0];
@@ -585,9 +583,6 @@ namespace CalnoRel
                 {
                     if (aVKS != null)
                     {
-                        // The library is cleared before reading, so a file that fails to read or
-                        // validate leaves it empty.
-                        aVKS.VkmLibrary.Clear();
                         var cMacroRead = aVKS.ReadVKS(dlg.FileName);
                         if (cMacroRead != null)
                         {
@@ -609,11 +604,12 @@ namespace CalnoRel
             IsVKSChanged = false;
             sbyte vkmState = (sbyte)VKMVKSErrors.NoError;
             // Validate takes the stream by ref and may replace it; all later reads use the
-            // returned array. Pages and tooltips are left untouched when validation fails, but
-            // IsVKSChanged has already been cleared.
+            // returned array. The library, pages and tooltips are left untouched when validation
+            // fails, but IsVKSChanged has already been cleared.
             vkmState = aVKS.Validate(ref stream);
             if (vkmState == (sbyte)VKMVKSErrors.NoError)
             {
+                aVKS.VkmLibrary.Clear();
                 myPageSelector.SelectedPage = 0;
                 myPageSelector.RadioButtonsList[0].IsChecked = true;
 
@@ -1063,6 +1059,12 @@ namespace CalnoRel
                 else
                 {
                     this.TimeLineEditorControl.IsSomethingChanged = false;
+                    // A button left in EditMacro gets its macro back, or none if it had none.
+                    foreach (GPButtonTooltip tooltip in myGPControl.GPButtonTooltipsDictionary.Values)
+                    {
+                        if (tooltip.State.StateId == TooltipStatesId.EditMacro)
+                            tooltip.State.StateId = tooltip.State.VkmOffset == uint.MaxValue ? TooltipStatesId.Clear : TooltipStatesId.MacroAssigned;
+                    }
                 }
             }
 
@@ -1088,7 +1090,7 @@ namespace CalnoRel
                 lblVKSFileName.Visibility = Visibility.Visible;
                 lblVKSFileName.Text = aVKS._header.file_name;
             }
-            else if (this.btnSaveVKM.Visibility == Visibility.Collapsed)
+            else if (this.btnSaveVKM.Visibility != Visibility.Visible)
             {
                 ButtonsStackPanel.Visibility = Visibility.Visible;
                 ButtonsGrid.ColumnDefinitions[1].Width = new GridLength(252);
@@ -1130,7 +1132,7 @@ namespace CalnoRel
             }
             else if (mainPage.IsSelected)
             {
-                this.VKSPropertiesPopup.Created = DateTime.Parse(this.aVKS._header.date);
+                this.VKSPropertiesPopup.Created = DateTime.Parse(this.aVKS._header.date, new CultureInfo("en-US"));
                 this.VKSPropertiesPopup.Author = this.aVKS._header.author;
                 this.VKSPropertiesPopup.FileName = this.aVKS._header.file_name;
                 this.VKSPropertiesPopup.Comments = this.aVKS._header.comments;

@@ -201,6 +201,18 @@ namespace CalnoRel
                     // Store page color so that it can be restored in case undo is called
                     string tempPageColor = _pageColors[SelectedPage];
 
+                    // The macros of the later pages move down one page with them.
+                    int deletedPage = SelectedPage;
+                    for (int i = 0; i < main.aVKS.VkmLibrary.Count; i++)
+                    {
+                        VKMInfo vkm = main.aVKS.VkmLibrary[i];
+                        if (vkm.PageNumber > deletedPage)
+                        {
+                            vkm.PageNumber--;
+                            main.aVKS.VkmLibrary[i] = vkm;
+                        }
+                    }
+
                     // First remove page, update layout and then change radio buttons backgrounds
                     main.myGPControl.GPPageList.RemoveAt(SelectedPage);
 

@@ -56,8 +56,8 @@ namespace CalnoRel
         }
 
         /// <summary>
-        /// True when no UpdateTime value exists, or when the stored date falls on today's calendar
-        /// day. A run on day N stores day N+1, so the automatic check fires the following day.
+        /// True when no UpdateTime value exists, or when the stored date is today or earlier. A run
+        /// on day N stores day N+1, so the automatic check fires the following day or later.
         /// </summary>
         private bool IsScheduledDate()
         {
@@ -78,9 +78,7 @@ namespace CalnoRel
                         // The culture must match the en-US format used when writing UpdateTime. A
                         // parse failure ends in the catch and returns false.
                         DateTime scheduledDate = DateTime.Parse(strDate, new CultureInfo("en-US", true));
-                        if (scheduledDate.Day != DateTime.Now.Day ||
-                            scheduledDate.Month != DateTime.Now.Month ||
-                            scheduledDate.Year != DateTime.Now.Year)
+                        if (scheduledDate.Date > DateTime.Now.Date)
                         {
                             bRet = false;
                         }
