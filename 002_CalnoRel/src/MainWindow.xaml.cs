@@ -1042,6 +1042,12 @@ namespace CalnoRel
 
         private void myTabPanel_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // SelectionChanged bubbles up from the combo boxes inside the tabs (the macro
+            // properties' loop setting); only a change of tab is handled here.
+            if (e.OriginalSource != myTabPanel)
+            {
+                return;
+            }
             bool bShowSaveTimelineChangesDialog = false;
 
             if (!timelinePage.IsSelected)
