@@ -387,14 +387,14 @@ namespace CalnoRel
                 case TooltipStatesId.ButtonReassignment:
                     // With no target button the function code stays 0x00, so the button is stored
                     // as unassigned.
-                    if (state.ActionButtonId != 0)
+                    if (state.ActionButtonId != Buttons.None)
                     {
                         _button_function[(int)state.ButtonId] = 0x04;
                         _button_function_data_1[(int)state.ButtonId] = (ushort)state.ActionButtonId;
                     }
                     break;
                 case TooltipStatesId.ToggleMacro:
-                    if (state.ActionButtonId != 0)
+                    if (state.ActionButtonId != Buttons.None)
                     {
                         _button_function[(int)state.ButtonId] = 0x05;
                         _button_function_data_1[(int)state.ButtonId] = (ushort)state.ActionButtonId;
