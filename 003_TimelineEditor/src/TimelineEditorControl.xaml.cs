@@ -767,7 +767,7 @@ namespace TimelineEditor
 
         private void DrawLEDMarkers(SortedList frames, ref ColorMarkers markers, ushort currentFrame, Packet firstPacket)
         {
-            // As for digital markers, an off packet in the on frame ends a one-frame marker.
+            // An off packet after the on packet in its own frame ends a one-frame marker.
             Packet offPacket = GetLEDOffPacket(frames, currentFrame, firstPacket, PacketTypes.LEDOutputOff);
 
             if (offPacket != null)
@@ -1018,12 +1018,16 @@ namespace TimelineEditor
         {
             foreach (DictionaryEntry item in frames)
             {
-                if (ushort.Parse(item.Key.ToString()) >= currentFrame)
+                ushort frame = ushort.Parse(item.Key.ToString());
+                if (frame >= currentFrame)
                 {
                     List<Packet> packets = (List<Packet>)item.Value;
 
-                    foreach (Packet pkt in packets)
+                    // In the on packet's own frame only the packets after it count: an off packet
+                    // before it ends the marker that touches this one.
+                    for (int i = (frame == currentFrame) ? packets.IndexOf(firstPacket) + 1 : 0; i < packets.Count; i++)
                     {
+                        Packet pkt = packets[i];
                         //if packet is of same type and is the same as the last packet
                         if (pkt.Resource.ResourceID == firstPacket.Resource.ResourceID && pkt.PacketType == packetType)
                         {

@@ -126,6 +126,7 @@ namespace TimelineEditor
             FileName = VKMHelper.UntitledVKM;
             Comments = String.Empty;
             LoopSetting = 0;
+            Created = DateTime.Now;
 
             // The counter increases on every reset, whether or not the macro is ever saved.
             VKMHelper.UntitledCounter++;
