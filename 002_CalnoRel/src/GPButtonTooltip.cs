@@ -203,7 +203,8 @@ namespace CalnoRel
             var sndr = sender as GPButtonTooltip;
             System.Windows.Point LocationInGroupBoxTool = e.GetPosition(sndr); // This gets the position inside the parent element from the current mouse position
             System.Windows.Media.HitTestResult VisibilityResultGroupBoxTool = System.Windows.Media.VisualTreeHelper.HitTest(sndr, LocationInGroupBoxTool); // The HitTest function returns a value if the mouse position is inside the control
-            if (VisibilityResultGroupBoxTool == null)
+            // The wheel lies in the adorner layer, outside the tooltip: it stays while the pointer is on it.
+            if (VisibilityResultGroupBoxTool == null && !sndr.WheelMenu.IsMouseOver)
             {
                 sndr.WheelMenuAdorner.IsAdornerVisible = false;
             }
@@ -428,7 +429,8 @@ namespace CalnoRel
 
         void Path_MouseLeave(Object sender, System.Windows.Input.MouseEventArgs e)
         {
-            WheelMenuAdorner.IsAdornerVisible = false;
+            if (!WheelMenu.IsMouseOver)
+                WheelMenuAdorner.IsAdornerVisible = false;
         }
     }
 }

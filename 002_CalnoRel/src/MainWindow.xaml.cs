@@ -325,6 +325,13 @@ namespace CalnoRel
             // once the image has passed validation (ParseVKSStream).
             var deviceHeader = new VKSHeader();
             deviceHeader.Deserialize(cMacroRead);
+            // Empty memory reads 0xFF: a header VKS.Validate could not accept ends the import as
+            // a failed read.
+            if (deviceHeader.version != VKS.VKS_VERSION || deviceHeader.address_free_space > VKS.VKS_MAX_SIZE)
+            {
+                Dispatcher.BeginInvoke(new ImportExportDelegate(UpdateSyncPopup), new object[] { false, false, cMacroRead });
+                return;
+            }
 
             // Read rest macros
             cMacroRead = new byte[deviceHeader.address_free_space];
@@ -616,6 +623,8 @@ namespace CalnoRel
                 myPageSelector.UpdateUI();
 
                 aVKS._header.Deserialize(stream);
+                // Set after the header, so the memory bar counts the new library's pages.
+                aVKS.VKMLibrarySize = 0;
                 if (myGPControl.GPPageList.Count > 0)
                 {
                     myGPControl.GPPageList.Clear();

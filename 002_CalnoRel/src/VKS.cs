@@ -576,6 +576,8 @@ namespace CalnoRel
                 macro.Size = (uint)(VKM_HEADER_SIZE + size);
                 macro.Data = new byte[(VKM_HEADER_SIZE + size)];
                 Array.Copy(stream, i, macro.Data, 0, (VKM_HEADER_SIZE + size));
+                // No button holds it until a page attaches it (DeserializePage).
+                macro.ButtonId = Buttons.None;
 
                 var MainWindow = Application.Current.MainWindow as MainWindow;
                 int result = MainWindow.TimeLineEditorControl.ValidateVKM(macro.Data);

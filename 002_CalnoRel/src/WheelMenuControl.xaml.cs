@@ -316,6 +316,13 @@ namespace CalnoRel
                         // Get access to the HoveredTooltip.
                         GPButtonTooltip tooltip = Application.Current.Properties["HoveredTooltip"] as GPButtonTooltip;
 
+                        // The replaced macro leaves the library; the tooltips that toggle this
+                        // button keep pointing at it, since it still holds a macro.
+                        if (tooltip.State.StateId == TooltipStatesId.MacroAssigned)
+                        {
+                            window.aVKS.RemoveByOffset(tooltip.State.VkmOffset);
+                        }
+
                         // Add to VKS.
                         UInt32 offset = window.aVKS.CalculateNewOffset();
                         // The selected page is narrowed to UInt16 for storage.
@@ -357,8 +364,12 @@ namespace CalnoRel
                 window.timelinePage.IsSelected = true;
 
                 // Set before processing, so the tooltip is in EditMacro state even if ProcessVKM
-                // reports an error.
-                tooltip.State.StateId = TooltipStatesId.EditMacro;
+                // reports an error. Only a button that holds a macro or none is edited; any other
+                // keeps its own state when the edit is dropped.
+                if (tooltip.State.StateId == TooltipStatesId.Clear || tooltip.State.StateId == TooltipStatesId.MacroAssigned)
+                {
+                    tooltip.State.StateId = TooltipStatesId.EditMacro;
+                }
 
                 // UInt32.MaxValue marks a tooltip with no macro in the library, which opens an
                 // untitled, empty timeline instead.

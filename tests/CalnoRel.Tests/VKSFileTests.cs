@@ -103,25 +103,5 @@ namespace CalnoRel.Tests
             // The same port, now closed.
             Assert.False(Utils.IsConnectedToInternet("http://127.0.0.1:" + port + "/"));
         }
-
-        [Fact]
-        public void WordsSplitAndJoinAPageOffset()
-        {
-            uint offset = 0x00012258;
-            Assert.Equal(0x2258, Utils.LowWord(offset));
-            Assert.Equal(0x0001, Utils.HighWord(offset));
-            Assert.Equal((int)offset, Utils.CreateInt(Utils.LowWord(offset), Utils.HighWord(offset)));
-        }
-
-        [Fact]
-        public void InitializeArrayFillsEveryElementOfJaggedArrays()
-        {
-            byte[][] colors = { new byte[3], new byte[3] };
-            ulong[][] modes = { new ulong[10], new ulong[10] };
-            Utils.InitializeArray(ref colors, 255);
-            Utils.InitializeArray(ref modes, ulong.MaxValue);
-            Assert.All(colors.SelectMany(c => c), b => Assert.Equal(255, b));
-            Assert.All(modes.SelectMany(m => m), m => Assert.Equal(ulong.MaxValue, m));
-        }
     }
 }

@@ -68,7 +68,8 @@ namespace AdornedControl
         }
 
         /// <summary>
-        /// Hosts one element at the adorned control's top left corner, at its own size.
+        /// Hosts one element at its own size, from the adorned control's top left corner, or
+        /// ending there when the adorned control is right-aligned.
         /// </summary>
         private class FrameworkElementAdorner : Adorner
         {
@@ -106,7 +107,8 @@ namespace AdornedControl
 
             protected override Size ArrangeOverride(Size finalSize)
             {
-                child.Arrange(new Rect(child.DesiredSize));
+                double left = ((FrameworkElement)AdornedElement).HorizontalAlignment == HorizontalAlignment.Right ? -child.DesiredSize.Width : 0;
+                child.Arrange(new Rect(new Point(left, 0), child.DesiredSize));
                 return finalSize;
             }
         }
