@@ -4,6 +4,9 @@ using System.Threading;
 using TimelineEditor;
 using Xunit;
 
+// VKMHelper.CurrentFrames is static and the tests of both classes read it: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TimelineEditor.Tests
 {
     public class MendedRulesTests
