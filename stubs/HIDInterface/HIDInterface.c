@@ -63,13 +63,16 @@ BOOL __stdcall GetMacro(uint32_t *address, uint32_t *size, uint8_t *macro, uint3
     return TRUE;
 }
 
-/* Stores *size bytes of macro at *address. */
+/* Stores *size bytes of macro at *address. A write at address 0 is a whole library image (as
+   CalnoRel's Export writes it): it replaces the memory, so all that follows it reads empty. */
 BOOL __stdcall SetMacro(int32_t *size, uint8_t *macro, uint32_t *address)
 {
     PrepareMemory();
     if (*size < 0 || !InRange(*address, (uint32_t)*size))
         return FALSE;
     memcpy(memory + *address, macro, (size_t)*size);
+    if (*address == 0)
+        memset(memory + *size, 0xFF, MEMORY_SIZE - (uint32_t)*size);
     return TRUE;
 }
 
