@@ -16,7 +16,8 @@ namespace Updater
         {
             InitializeComponent();
             Button1.Content = "Cancel";
-            System.Uri URI = new Uri("http://updates.example/downloads/product/product_setup.exe");
+            // Fetched over HTTPS, so the setup that is run is the one the update host sent.
+            System.Uri URI = new Uri("https://updates.example/downloads/product/product_setup.exe");
             string[] segments = URI.Segments;
             string mainPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Example Software\\";
             if (!Directory.Exists(mainPath)) { Directory.CreateDirectory(mainPath); }
@@ -29,6 +30,15 @@ namespace Updater
         }
         void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Cancelled)
+                return;
+            // A failed download leaves no setup to run: say why and close.
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message,"Example Software Updater",MessageBoxButton.OK,MessageBoxImage.Error);
+                this.Close();
+                return;
+            }
             Button1.Content = "Install";
             this.UpdateLayout();
         }
