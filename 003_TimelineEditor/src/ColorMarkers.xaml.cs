@@ -433,7 +433,7 @@ namespace TimelineEditor
             {
                 foreach (TimelineEditor.ColorDot dot in MarkersList)
                 {
-                    if (dot.LeftPosition > CurrentDot.LeftPosition &&
+                    if (dot.Name != CurrentDot.Name && dot.LeftPosition >= CurrentDot.LeftPosition &&
                         dot.LeftPosition < (CurrentDot.RightPosition - 10))
                     {
                         if (CurrentDot.RightPosition < dot.RightPosition)

@@ -403,15 +403,16 @@ namespace TimelineEditor
         }
 
         /// <summary>
-        /// Merges the current marker with every marker whose start falls inside its span, or whose
-        /// span holds its start, with a 6.5 px tolerance on the right edges.
+        /// Merges the current marker with every marker whose start falls inside its span (an equal
+        /// start included), or whose span holds its start, with a 6.5 px tolerance on the right
+        /// edges.
         /// </summary>
         void UnionDots()
         {
             if (CurrentDot != null)
             {
                 foreach (var dot in MarkersList)
-                    if (dot.LeftPosition > CurrentDot.LeftPosition && dot.LeftPosition < CurrentDot.RightPosition - 6.5)
+                    if (dot.Name != CurrentDot.Name && dot.LeftPosition >= CurrentDot.LeftPosition && dot.LeftPosition < CurrentDot.RightPosition - 6.5)
                     {
                         // The overlapping marker ends further right, so the current one is
                         // extended to its end before it is removed; otherwise it lies inside and

@@ -357,6 +357,7 @@ namespace TimelineEditor
                 {
                     CurrentPDC.DotsContainerCanvas.Children.Remove(CurrentPointDot);
                     CurrentPDC.DotsContainerCanvas.Width = Canvas.GetLeft(GetMaxRightDot()) + 17;
+                    CurrentPDC.RightPosition = CurrentPDC.LeftPosition + CurrentPDC.DotsContainerCanvas.Width;
                 }
                 ClosePopup();
             }
@@ -419,13 +420,14 @@ namespace TimelineEditor
                     ((PointDot)sender).Rotate = 0;
                 }
             }
-            isMoved = false;
             ((PointDot)sender).ReleaseMouseCapture();
             CurrentPDC.LeftPosition = Canvas.GetLeft(CurrentPDC);
             CurrentPDC.RightPosition = CurrentPDC.LeftPosition + CurrentPDC.DotsContainerCanvas.Width;
             // A lone dot stretched by a right-drag gets a second dot at the new right end. After
             // that, overlapping containers are merged.
-            AddRightDot();
+            if (isMoved)
+                AddRightDot();
+            isMoved = false;
             UnionPointContainersDots();
         }
 
@@ -518,6 +520,7 @@ namespace TimelineEditor
                 CurrentPointDot = GetMaxRightDot();
                 CurrentPointDot.LeftPosition = Canvas.GetLeft(CurrentPointDot);
                 CurrentPDC.DotsContainerCanvas.Width = Canvas.GetLeft(GetMaxRightDot()) + 17;
+                CurrentPDC.RightPosition = CurrentPDC.LeftPosition + CurrentPDC.DotsContainerCanvas.Width;
                 if(IsDpad)
                 {
                     CurrentPointDot.X = 75;
@@ -597,30 +600,32 @@ namespace TimelineEditor
                             PointDotsParentCanvas.Children.Remove(CurrentPDC);
                             CurrentPDC = pdc;
                         }
-                        else if(CurrentPDC.LeftPosition < pdc.LeftPosition && CurrentPDC.RightPosition - 8.5>pdc.RightPosition- 8.5)
+                        else if(CurrentPDC.LeftPosition <= pdc.LeftPosition && CurrentPDC.RightPosition - 8.5>pdc.RightPosition- 8.5)
                         {
                             // The current container encloses pdc. Each dot of pdc is re-based by
                             // the gap between the two left edges and then copied into the current
-                            // container.
+                            // container, unless a dot already stands there.
                             double diff = pdc.LeftPosition - CurrentPDC.LeftPosition;
                             foreach (var item in pdc.PointDotsList)
                             {
-                                AddPointDot(CurrentPDC, Canvas.GetLeft(item) + diff, item.X, item.Y, item.Rotate,false);
+                                if (!IsExistDot(CurrentPDC, Canvas.GetLeft(item) + diff))
+                                    AddPointDot(CurrentPDC, Canvas.GetLeft(item) + diff, item.X, item.Y, item.Rotate,false);
                             }
                             PointDotsParentCanvas.Children.Remove(pdc);
                         }
-                        else if (CurrentPDC.LeftPosition > pdc.LeftPosition && CurrentPDC.RightPosition - 8.5 < pdc.RightPosition - 8.5)
+                        else if (CurrentPDC.LeftPosition >= pdc.LeftPosition && CurrentPDC.RightPosition - 8.5 <= pdc.RightPosition - 8.5)
                         {
 
                             double diff = CurrentPDC.LeftPosition - pdc.LeftPosition;
                             // Both remaining branches cover one container lying wholly inside the
                             // other. Here the stationary container pdc encloses the current one,
-                            // so the current dots are re-based by diff and copied into pdc. For
-                            // example, current Left 120 and pdc Left 100 give diff 20, so a dot at
-                            // 30 lands at 50.
+                            // so the current dots are re-based by diff and copied into pdc where
+                            // none stands yet. For example, current Left 120 and pdc Left 100 give
+                            // diff 20, so a dot at 30 lands at 50.
                             foreach (var item in CurrentPDC.PointDotsList)
                             {
-                                AddPointDot(pdc, Canvas.GetLeft(item) + diff, item.X, item.Y, item.Rotate,false);
+                                if (!IsExistDot(pdc, Canvas.GetLeft(item) + diff))
+                                    AddPointDot(pdc, Canvas.GetLeft(item) + diff, item.X, item.Y, item.Rotate,false);
                             }
                             PointDotsParentCanvas.Children.Remove(CurrentPDC);
                             CurrentPDC = pdc;

@@ -650,8 +650,8 @@ namespace TimelineEditor
                     else
                     {
                         // The terminator entry is drawn at the previous packets' final values,
-                        // using StartValue where EndValue is 255. If there is no previous packet,
-                        // both axes are held at 75.
+                        // using StartValue where EndValue is 255. An axis whose list has no packet
+                        // at the previous index is held at 75.
                         xValue = 75;
                         yValue = 75;
                         currFrame = 0;
@@ -668,12 +668,12 @@ namespace TimelineEditor
                         if (i > 0)
                         {
 
-                            if (xResultList.Count > 0)
+                            if (xResultList.Count >= i)
                             {
                                 xValue = ((JoystickResource)xResultList[i - 1].Resource).EndValue;
                                 xValue = xValue == 255 ? ((JoystickResource)xResultList[i - 1].Resource).StartValue : xValue;
                             }
-                            if (yResultList.Count > 0) 
+                            if (yResultList.Count >= i) 
                             {
                                 yValue = ((JoystickResource)yResultList[i - 1].Resource).EndValue;
                                 yValue = yValue == 255 ? ((JoystickResource)yResultList[i - 1].Resource).StartValue : yValue;
@@ -1280,9 +1280,7 @@ namespace TimelineEditor
                     fileName = ((TextBlock)Application.Current.MainWindow.FindName("lblVKSFileName")).Text;
                     if (Path.IsPathRooted(fileName) && Path.GetExtension(fileName).ToLower() == ".vkm")
                     {
-                        // Replace swaps every occurrence of the old name in the path, including
-                        // any folder that has the same text as the file name.
-                        fileName = fileName.Replace(Path.GetFileName(fileName), header.FileName); //update just the filename with VKMHeader's filename;
+                        fileName = Path.Combine(Path.GetDirectoryName(fileName), header.FileName); //update just the filename with VKMHeader's filename;
                         ((TextBlock)Application.Current.MainWindow.FindName("lblVKSFileName")).Text = fileName;
                     }
                     else

@@ -343,6 +343,7 @@ namespace TimelineEditor
                 {
                     this.CurrentPDC.DotsContainerCanvas.Children.Remove(this.CurrentPointDot);
                     this.CurrentPDC.DotsContainerCanvas.Width = Canvas.GetLeft(this.GetMaxRightDot()) + 13;
+                    this.CurrentPDC.RightPosition = this.CurrentPDC.LeftPosition + this.CurrentPDC.DotsContainerCanvas.Width;
                 }
             }
         }
@@ -399,14 +400,15 @@ namespace TimelineEditor
                 this.CurrentPDC.DotsContainerCanvas.Width = Canvas.GetLeft(this.GetMaxRightDot()) + 13;
             }
 
-            this.isMoved = false;
             ((Dot)sender).ReleaseMouseCapture();
             this.CurrentPDC.LeftPosition = Canvas.GetLeft(this.CurrentPDC);
             this.CurrentPDC.RightPosition = this.CurrentPDC.LeftPosition + this.CurrentPDC.DotsContainerCanvas.Width;
 
             // A single-dot container that was stretched by a right-drag gets its right-hand dot
             // here, so a group always ends in a dot.
-            this.AddRightDot();
+            if (this.isMoved)
+                this.AddRightDot();
+            this.isMoved = false;
 
             this.UnionPointContainersDots();
         }
@@ -424,6 +426,7 @@ namespace TimelineEditor
                 this.CurrentPointDot = this.GetMaxRightDot();
                 this.CurrentPointDot.LeftPosition = Canvas.GetLeft(this.CurrentPointDot);
                 this.CurrentPDC.DotsContainerCanvas.Width = Canvas.GetLeft(this.GetMaxRightDot()) + 13;
+                this.CurrentPDC.RightPosition = this.CurrentPDC.LeftPosition + this.CurrentPDC.DotsContainerCanvas.Width;
                 this.OpenPopup(Canvas.GetLeft(this.CurrentPDC) + Canvas.GetLeft(this.CurrentPointDot));
             }
         }
@@ -578,22 +581,24 @@ namespace TimelineEditor
                             this.DotsParentCanvas.Children.Remove(this.CurrentPDC);
                             this.CurrentPDC = disPdc;
                         }
-                        else if (this.CurrentPDC.LeftPosition < disPdc.LeftPosition && this.CurrentPDC.RightPosition - 6.5 > disPdc.RightPosition - 6.5)
+                        else if (this.CurrentPDC.LeftPosition <= disPdc.LeftPosition && this.CurrentPDC.RightPosition - 6.5 > disPdc.RightPosition - 6.5)
                         {
                             double leftNewPosition = disPdc.LeftPosition - this.CurrentPDC.LeftPosition;
                             foreach (Dot pd in disPdc.DotsList)
                             {
-                                this.AddDot(this.CurrentPDC, Canvas.GetLeft(pd) + leftNewPosition, pd.SliderValue);
+                                if (!this.IsExistDot(this.CurrentPDC, Canvas.GetLeft(pd) + leftNewPosition))
+                                    this.AddDot(this.CurrentPDC, Canvas.GetLeft(pd) + leftNewPosition, pd.SliderValue);
                             }
 
                             this.DotsParentCanvas.Children.Remove(disPdc);
                         }
-                        else if (this.CurrentPDC.LeftPosition > disPdc.LeftPosition && this.CurrentPDC.RightPosition - 6.5 < disPdc.RightPosition - 6.5)
+                        else if (this.CurrentPDC.LeftPosition >= disPdc.LeftPosition && this.CurrentPDC.RightPosition - 6.5 <= disPdc.RightPosition - 6.5)
                         {
                             double leftNewPosition = this.CurrentPDC.LeftPosition - disPdc.LeftPosition;
                             foreach (Dot pd in this.CurrentPDC.DotsList)
                             {
-                                this.AddDot(disPdc, Canvas.GetLeft(pd) + leftNewPosition, pd.SliderValue);
+                                if (!this.IsExistDot(disPdc, Canvas.GetLeft(pd) + leftNewPosition))
+                                    this.AddDot(disPdc, Canvas.GetLeft(pd) + leftNewPosition, pd.SliderValue);
                             }
 
                             this.DotsParentCanvas.Children.Remove(this.CurrentPDC);

@@ -548,7 +548,7 @@ namespace TimelineEditor
             {
                 // A missing file and any read error both return null.
                 if (File.Exists(filePath))
-                    using (BinaryReader reader = new BinaryReader(File.Open(filePath, FileMode.Open)))
+                    using (BinaryReader reader = new BinaryReader(File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
                         long length = new FileInfo(filePath).Length;
                         // The length is cast to int, so files over 2 GB cannot be read this way.
@@ -786,16 +786,16 @@ namespace TimelineEditor
                                     // 10, seen at frame 16, leaves 10 + 20 - 16 = 14.
                                     _Tween = (ushort)(((!isXaxis_Button ? lastPacketXaxis.Frame : currentPacketXaxis.Frame) + res.Tween) - frame);
                                     ushort newRes_Tween = (ushort)(res.Tween - _Tween);
-                                    // Fraction of the ramp still ahead, used to split the value
+                                    // Fraction of the ramp already run, used to split the value
                                     // range at this frame.
-                                    double crr = (double)_Tween / res.Tween;
+                                    double crr = (double)newRes_Tween / res.Tween;
                                     byte tmp1 = 0, tmp2;
 
                                     if (res.StartValue > res.EndValue)
                                     {
                                         tmp1 = (byte)(res.StartValue - res.EndValue);
-                                        // With start 200, end 100 and fraction 0.7, the new start
-                                        // is 200 - 70 = 130; the old packet then ends at 131.
+                                        // With start 200, end 100 and fraction 0.3, the new start
+                                        // is 200 - 30 = 170; the old packet then ends at 171.
                                         _StartValue = (byte)(res.StartValue - (byte)(tmp1 * crr));
                                         tmp2 = (byte)(_StartValue + 1);
                                     }

@@ -25,6 +25,21 @@ namespace TimelineEditor.Tests
         }
 
         [Fact]
+        public void StickRampIsSplitWhereItStandsWhenTheOtherAxisMoves()
+        {
+            SortedList frames = new SortedList();
+            VKMHelper.AddPacket(ref frames, VKMFileTests.NewPacket(PacketTypes.AnalogOutputValue, new JoystickResource { ResourceID = (byte)Buttons.LeftStickXaxis, Tween = 20, StartValue = 200, EndValue = 100 }), 0);
+            VKMHelper.AddPacket(ref frames, VKMFileTests.NewPacket(PacketTypes.AnalogOutputValue, new JoystickResource { ResourceID = (byte)Buttons.LeftStickYaxis, StartValue = 127, EndValue = 255 }), 0);
+            VKMHelper.AddPacket(ref frames, VKMFileTests.NewPacket(PacketTypes.AnalogOutputValue, new JoystickResource { ResourceID = (byte)Buttons.LeftStickYaxis, StartValue = 50, EndValue = 255 }), 6);
+
+            // Six of the twenty frames have run: the X ramp stands at 170 and goes on from there.
+            Assert.Equal(new[] { "0 AnalogOutputValue 24 6 200 171", "0 AnalogOutputValue 25 0 127 255",
+                                 "6 AnalogOutputValue 25 0 50 255", "6 AnalogOutputValue 24 14 170 100",
+                                 "30 AnalogDACOff 25 0 0 0", "30 AnalogDACOff 24 0 0 0" },
+                         VKMFileTests.Describe(VKMHelper.NormalizeJoystickPackets(frames, 30)));
+        }
+
+        [Fact]
         public void NewMacroDateIsWrittenInTheFileFormatWhateverTheCulture()
         {
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;

@@ -91,6 +91,22 @@ namespace TimelineEditor.Tests
         }
 
         [Fact]
+        public void ReadVKMReadsAFileThatAnotherProgramHoldsOpen()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
+                using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+                    Assert.Equal(new byte[] { 1, 2, 3 }, VKMHelper.ReadVKM(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void HeaderRoundTripKeepsEveryField()
         {
             VKMHeader header = new VKMHeader
