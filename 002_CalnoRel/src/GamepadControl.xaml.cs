@@ -76,7 +76,7 @@ namespace CalnoRel
             TooltipStatesId OldStateId = TooltipStatesId.Clear;
             foreach (GPButtonTooltip gpbutton in GPButtonTooltipsDictionary.Values)
             {
-                if (gpbutton.State != null) OldStateId = gpbutton.State.StateId;
+                OldStateId = gpbutton.State != null ? gpbutton.State.StateId : TooltipStatesId.Clear;
                 gpbutton.State = GPPageList[nPageNumber].PageStates[gpbutton.ButtonId];
                 gpbutton.State.ButtonId = gpbutton.ButtonId;
                 // Both events fire even when the state id and text are unchanged.

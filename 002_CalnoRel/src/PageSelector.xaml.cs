@@ -199,7 +199,7 @@ namespace CalnoRel
                     }
 
                     // Store page color so that it can be restored in case undo is called
-                    string tempPageColor = _pageColors[SelectedPage];
+                    string tempPageColor = RadioButtonsList[SelectedPage].Background.ToString();
 
                     // The macros of the later pages move down one page with them.
                     int deletedPage = SelectedPage;
@@ -238,10 +238,9 @@ namespace CalnoRel
                         }
                     }
                     BrushConverter converter = new BrushConverter();
-                    // This is the palette entry at the deleted index, not the page's current
-                    // background.
+                    // This is the deleted page's own colour, so no colour is lost or doubled.
                     Brush brush = (Brush)converter.ConvertFromString(tempPageColor);
-                    // After the shift, the last button receives that palette colour.
+                    // After the shift, the last button receives that colour.
                     RadioButtonsList[RadioButtonsList.Count - 1].Background = brush;
                     
 

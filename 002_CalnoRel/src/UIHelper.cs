@@ -205,16 +205,16 @@ namespace CalnoRel
             T foundParent = null;
 
 
-            FrameworkElement fe = child as FrameworkElement;
-            if (fe.DependencyObjectType.Name == strParentType)
+            if (child.DependencyObjectType.Name == strParentType)
             {
                 foundParent = (T)child; //the parent of the image is of correct type - rare case
             }
             else
             {
                 // Each ancestor on the way up is cast to T, so T must be a type all of them share,
-                // such as DependencyObject. Otherwise the cast throws InvalidCastException.
-                foundParent = (T)VisualTreeHelper.GetParent(child);
+                // such as DependencyObject. Otherwise the cast throws InvalidCastException. A text
+                // element is not in the visual tree, so the climb goes on from its logical parent.
+                foundParent = (T)(child is ContentElement ? LogicalTreeHelper.GetParent(child) : VisualTreeHelper.GetParent(child));
                 if (foundParent != null) 
                     foundParent = FindParent<T>(foundParent, strParentType); //dig one step deeper into the visual tree
             }
@@ -222,8 +222,8 @@ namespace CalnoRel
         }
 
         /// <summary>
-        /// Checks the type name of child itself first, then continues the climb from its logical
-        /// parent.
+        /// Checks the type name of child itself first, then climbs the logical tree from its
+        /// logical parent.
         /// </summary>
         public static T FindLogicalParent<T>(DependencyObject child, string strParentType)
                       where T : DependencyObject
@@ -234,8 +234,7 @@ namespace CalnoRel
             T foundParent = null;
 
 
-            FrameworkElement fe = child as FrameworkElement;
-            if (fe.DependencyObjectType.Name == strParentType)
+            if (child.DependencyObjectType.Name == strParentType)
             {
                 foundParent = (T)child; //the parent of the image is of correct type - rare case
             }
@@ -243,7 +242,7 @@ namespace CalnoRel
             {
                 foundParent = (T)LogicalTreeHelper.GetParent(child);
                 if (foundParent != null)
-                    foundParent = FindParent<T>(foundParent, strParentType); //dig one step deeper into the visual tree
+                    foundParent = FindLogicalParent<T>(foundParent, strParentType); //dig one step deeper into the logical tree
             }
             return foundParent;
         }

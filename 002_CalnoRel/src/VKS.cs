@@ -100,7 +100,7 @@ namespace CalnoRel
             if (File.Exists(filePath))
             {
 
-                using (BinaryReader reader = new BinaryReader(File.Open(filePath, FileMode.Open)))
+                using (BinaryReader reader = new BinaryReader(File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     long length = (new FileInfo(filePath)).Length;
                     // The whole file is read in one call, with its length taken as int.
@@ -181,8 +181,8 @@ namespace CalnoRel
 
             // Check library address            
             uint library_address = BitConverter.ToUInt32(stream, 366);
-            // With 1 page the library may not start before 512 + 4096 = 4608.
-            if (library_address < (VKM_HEADER_SIZE + num_pages_enabled * VKS_PAGE_SIZE))
+            // With 1 page the library may not start before 4096 + 4096 = 8192.
+            if (library_address < (VKS_PAGE_SIZE + num_pages_enabled * VKS_PAGE_SIZE))
             {
                 return -4;
             }

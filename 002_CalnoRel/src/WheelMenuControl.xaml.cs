@@ -236,7 +236,7 @@ namespace CalnoRel
                         // label.
                         tooltip.State.LongText = vkmFilename;
                     }
-                    else
+                    else if (tooltip.State.StateId != TooltipStatesId.RecordedMacroPlayback)
                     {
                         VKMInfo vkmInfo = window.aVKS.GetVkm(tooltip.State.VkmOffset);
                         // The name is written into the data before it is stored back and

@@ -2,9 +2,10 @@
  * Stand-in for HIDInterface.dll, the controller's 32-bit driver DLL, which is not part of this
  * project. It behaves as one connected controller whose macro memory lives in this process:
  * the ten entry points that CalnoRel's HIDInterfaceWrapper.cs imports, under the same export
- * names (see HIDInterface.def), stdcall, with BOOL (int) results as the wrapper marshals bool.
+ * names (see HIDInterface.def), stdcall, with one-byte bool results as the wrapper marshals them.
  * Build it with build.sh and put HIDInterface.dll beside CalnoRel.exe.
  */
+#include <stdbool.h>
 #include <stdint.h>
 #include <string.h>
 #include <windows.h>
@@ -29,16 +30,16 @@ static int InRange(uint32_t address, uint32_t size)
     return address <= MEMORY_SIZE && size <= MEMORY_SIZE - address;
 }
 
-BOOL __stdcall GetHIDDevice(char *deviceId)
+bool __stdcall GetHIDDevice(char *deviceId)
 {
     strcpy(deviceId, "\\\\?\\hid#vid_0000&pid_0000#stand-in#{4d1e55b2-f16f-11cf-88cb-001111000030}");
-    return TRUE;
+    return true;
 }
 
-BOOL __stdcall GetBootVersion(char *version)
+bool __stdcall GetBootVersion(char *version)
 {
     strcpy(version, "1.0");
-    return TRUE;
+    return true;
 }
 
 int __stdcall fnHIDInterface(void)
@@ -49,53 +50,53 @@ int __stdcall fnHIDInterface(void)
 int __stdcall GetDLLVersion(char *version)
 {
     strcpy(version, "1.0");
-    return TRUE;
+    return true;
 }
 
 /* Reads *size bytes from *address into macro and reports how many in *outSize. */
-BOOL __stdcall GetMacro(uint32_t *address, uint32_t *size, uint8_t *macro, uint32_t *outSize)
+bool __stdcall GetMacro(uint32_t *address, uint32_t *size, uint8_t *macro, uint32_t *outSize)
 {
     PrepareMemory();
     if (!InRange(*address, *size))
-        return FALSE;
+        return false;
     memcpy(macro, memory + *address, *size);
     *outSize = *size;
-    return TRUE;
+    return true;
 }
 
 /* Stores *size bytes of macro at *address. A write at address 0 is a whole library image (as
    CalnoRel's Export writes it): it replaces the memory, so all that follows it reads empty. */
-BOOL __stdcall SetMacro(int32_t *size, uint8_t *macro, uint32_t *address)
+bool __stdcall SetMacro(int32_t *size, uint8_t *macro, uint32_t *address)
 {
     PrepareMemory();
     if (*size < 0 || !InRange(*address, (uint32_t)*size))
-        return FALSE;
+        return false;
     memcpy(memory + *address, macro, (size_t)*size);
     if (*address == 0)
         memset(memory + *size, 0xFF, MEMORY_SIZE - (uint32_t)*size);
-    return TRUE;
+    return true;
 }
 
-BOOL __stdcall GetLock(void)
+bool __stdcall GetLock(void)
 {
-    return TRUE;
+    return true;
 }
 
-BOOL __stdcall UnLock(uint32_t lockKey)
+bool __stdcall UnLock(uint32_t lockKey)
 {
     (void)lockKey;
-    return TRUE;
+    return true;
 }
 
-BOOL __stdcall SetStatus(BOOL status)
+bool __stdcall SetStatus(bool status)
 {
     (void)status;
-    return TRUE;
+    return true;
 }
 
 /* "1111" is the first hardware ID that MainWindow.HardwareIDs knows. */
-BOOL __stdcall GetHardWareID(char *hardwareId)
+bool __stdcall GetHardWareID(char *hardwareId)
 {
     strcpy(hardwareId, "1111");
-    return TRUE;
+    return true;
 }
