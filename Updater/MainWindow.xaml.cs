@@ -8,11 +8,11 @@ using System.Diagnostics;
 
 namespace Updater
 {
-    public partial class Window1 : Window
+    public partial class MainWindow : Window
     {
         public WebClient wc;
         public string fileName = "";
-        public Window1()
+        public MainWindow()
         {
             InitializeComponent();
             Button1.Content = "Cancel";
