@@ -6,7 +6,7 @@ set -e
 cd "$(dirname "$0")"
 i686-w64-mingw32-gcc -shared -O2 -Wall -static-libgcc -o HIDInterface.dll HIDInterface.c HIDInterface.def
 exports=$(i686-w64-mingw32-objdump -p HIDInterface.dll)
-for name in $(grep -o 'EntryPoint = "[^"]*"' ../../002_CalnoRel/src/HIDInterfaceWrapper.cs | cut -d'"' -f2); do
+for name in $(grep -o 'EntryPoint = "[^"]*"' ../../CalnoRel/HIDInterfaceWrapper.cs | cut -d'"' -f2); do
     if ! grep -qF -- "$name" <<<"$exports"; then
         echo "HIDInterface.dll does not export $name" >&2
         exit 1
