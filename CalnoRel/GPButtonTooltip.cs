@@ -7,8 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Threading;
-using System.Windows.Markup;
-using System.CodeDom.Compiler;
 using System.Runtime;
 using System.ComponentModel;
 using Microsoft.Win32;
@@ -17,8 +15,7 @@ using TimelineEditor;
 
 namespace CalnoRel
 {
-    [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-    public partial class GPButtonTooltip : Grid, IComponentConnector
+    public partial class GPButtonTooltip : Grid
     {
         public List<string> GPAvailableButtonsList = new List<string>();
         public Brush TooltipColorSelected;
