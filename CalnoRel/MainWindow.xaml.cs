@@ -159,7 +159,7 @@ namespace CalnoRel
             // The library plus the new macro must stay below 1 MiB (1,048,576 bytes); reaching the
             // limit exactly is also refused. Nothing has changed yet when this returns, so the
             // editor keeps its unsaved state.
-            if (aVKS.MacrosSize + (uint)encryptedVkm.Length >= (1024 * 1024))
+            if (aVKS.MacrosSize + (uint)encryptedVkm.Length >= VKS.VKS_MAX_SIZE)
             {
                 ModalDialog.ShowHandlerDialog("There is not enough space in " +
                                               "the Macro Library to store your macro. Please save your macro to .vkm file. Then try to release some Macro Library space on the home page.",
@@ -305,9 +305,9 @@ namespace CalnoRel
         private void GetMacros()
         {
             uint ulAddress = 0;
-            uint ulSize = 4096;
+            uint ulSize = VKSHeader.VKS_HEADER_SIZE;
             uint pulSizeRead = 0;
-            byte[] cMacroRead = new byte[4096];
+            byte[] cMacroRead = new byte[VKSHeader.VKS_HEADER_SIZE];
 
             // Read 4K sector
             bool bRes = HIDInterfaceWrapper.GetMacro(
@@ -645,11 +645,11 @@ namespace CalnoRel
                         // after the first are deserialized and is reset to false after the loop.
                         UpdateGUIOnlyForFirstPage = true;
                     }
-                    byte[] cMacroRead = new byte[4096];
+                    byte[] cMacroRead = new byte[VKS.VKS_PAGE_SIZE];
                     // Page i sits in sector i + 1 after the 4096-byte header, so page 0 is bytes
                     // 4096 to 8191. The stream must therefore hold at least (pages + 1) * 4096
                     // bytes.
-                    Array.Copy(stream, (i + 1) * 4096, cMacroRead, 0, 4096);
+                    Array.Copy(stream, (i + 1) * VKS.VKS_PAGE_SIZE, cMacroRead, 0, VKS.VKS_PAGE_SIZE);
                     GPPage gpPage = myGPControl.GPPageList[i];
                     aVKS.DeserializePage(ref gpPage, ref cMacroRead, ref myGPControl.GPButtonTooltipsDictionary, (ushort)i);
                 }
@@ -1021,11 +1021,11 @@ namespace CalnoRel
                     // the end of its last entry. Example: 2 pages and a last macro at offset 1000
                     // with size 500 give 4096 + 8192 + 1500 = 13788. Only the last entry is used,
                     // so VkmLibrary must stay ordered with that entry ending furthest.
-                    aVKS._header.address_free_space = 4096u + aVKS._header.num_pages_enabled * 4096u + aVKS.VkmLibrary[aVKS.VkmLibrary.Count - 1].Offset + aVKS.VkmLibrary[aVKS.VkmLibrary.Count - 1].Size;
+                    aVKS._header.address_free_space = (uint)(VKS.VKS_PAGE_SIZE + aVKS._header.num_pages_enabled * VKS.VKS_PAGE_SIZE + aVKS.VkmLibrary[aVKS.VkmLibrary.Count - 1].Offset + aVKS.VkmLibrary[aVKS.VkmLibrary.Count - 1].Size);
                 }
                 else
                 {
-                    aVKS._header.address_free_space = 4096u + aVKS._header.num_pages_enabled * 4096u;
+                    aVKS._header.address_free_space = (uint)(VKS.VKS_PAGE_SIZE + aVKS._header.num_pages_enabled * VKS.VKS_PAGE_SIZE);
                 }
                 aVKS._header.file_name = Path.GetFileName(MacrosFileName);
                 var tmpBuf = aVKS._header.Serialize();

@@ -152,7 +152,7 @@ namespace CalnoRel
                     // when loading all ButtonStates
                     main.aVKS._header.num_pages_enabled++;
                     // Worked example: with 3 pages enabled, 0x1000 + 3 * 0x1000 = 0x4000.
-                    main.aVKS._header.address_library = (uint)(0x1000 + main.aVKS._header.num_pages_enabled * 0x1000);
+                    main.aVKS._header.address_library = (uint)(VKS.VKS_PAGE_SIZE + main.aVKS._header.num_pages_enabled * VKS.VKS_PAGE_SIZE);
 
                     // Library size is the end of the last entry, Offset + Size, and 0 when the
                     // library is empty.
@@ -251,7 +251,7 @@ namespace CalnoRel
 
                     main.aVKS._header.num_pages_enabled--;
                     // Mirrors the add: 4 pages becoming 3 gives 0x1000 + 3 * 0x1000 = 0x4000.
-                    main.aVKS._header.address_library = (uint)(0x1000 + main.aVKS._header.num_pages_enabled * 0x1000);
+                    main.aVKS._header.address_library = (uint)(VKS.VKS_PAGE_SIZE + main.aVKS._header.num_pages_enabled * VKS.VKS_PAGE_SIZE);
 
                     // Change for new vkm size
                     // aVKS.VKMLibrarySize have to be corrected here, bcs. due to undo function
@@ -322,7 +322,7 @@ namespace CalnoRel
                     // (AddPage() function that calls is found in PageSelector.xaml.cs but it is also used in the GPPage.cs class
                     // when loading all ButtonStates
                     main.aVKS._header.num_pages_enabled++;
-                    main.aVKS._header.address_library = (uint)(0x1000 + main.aVKS._header.num_pages_enabled * 0x1000);
+                    main.aVKS._header.address_library = (uint)(VKS.VKS_PAGE_SIZE + main.aVKS._header.num_pages_enabled * VKS.VKS_PAGE_SIZE);
 
                     if (main.aVKS.VkmLibrary.Count > 0)
                         main.aVKS.VKMLibrarySize = main.aVKS.VkmLibrary[main.aVKS.VkmLibrary.Count - 1].Offset +

@@ -401,7 +401,7 @@ namespace CalnoRel
             tooltip.State.LongText = "";
             tooltip.State.Color = null;
             tooltip.TooltipColorSelected = null;
-            tooltip.State.VkmOffset = 0xFFFFFFFF;
+            tooltip.State.VkmOffset = uint.MaxValue;
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace CalnoRel
         public const ushort VKM_HEADER_SIZE = 512; // bytes
         public const byte VKS_VERSION      = 1;   // VKS format ver. 1
 
-        public VKSHeader    _header;                 // 512 bytes total
+        public VKSHeader    _header;                 // 4096 bytes total
         public byte[]       _library;                // Library buffer
         public byte[]       _recorded_vkm;           // Last recorded VKM
 
@@ -53,7 +53,7 @@ namespace CalnoRel
         {            
             // One header page plus one page per enabled page, followed by the macro library. With
             // 2 pages and a 1000-byte library: 3 * 4096 + 1000 = 13288.
-            get { return (((ulong)(_header.num_pages_enabled + 1) * 4096) + _VKMLibrarySize); }          
+            get { return (((ulong)(_header.num_pages_enabled + 1) * VKS_PAGE_SIZE) + _VKMLibrarySize); }          
         }
 
         public VKS()
@@ -481,7 +481,7 @@ namespace CalnoRel
 
                                 // An offset with no matching macro yields an empty VKMInfo. Such a
                                 // button is not marked MacroAssigned.
-                                if ((bytes_1 == null) || (bytes_1.Length < 512))
+                                if ((bytes_1 == null) || (bytes_1.Length < VKM_HEADER_SIZE))
                                 {
                                     continue;
                                 }

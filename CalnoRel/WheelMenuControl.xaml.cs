@@ -303,7 +303,7 @@ namespace CalnoRel
                 if (stream != null)
                 {
                     // Validate size.
-                    if ((UInt64)window.aVKS.MacrosSize + (UInt64)stream.Length >= 1048576)
+                    if (window.aVKS.MacrosSize + (UInt64)stream.Length >= VKS.VKS_MAX_SIZE)
                     {
                         // Display not enough space message.
                         window.ModalDialog.ShowHandlerDialog("There is not enough space in the Macro Library to store your macro.", MessageBoxButton.OK, MessageBoxImage.Exclamation);
