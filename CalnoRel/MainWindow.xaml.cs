@@ -454,7 +454,6 @@ namespace CalnoRel
             {
                 if (res)
                 {
-                    var enc = new UTF8Encoding();
                     var vkmState = ParseVKSStream(cMacro);
                     // The shown file name is updated only on NoError. FreeSpace leaves the
                     // previous name in place.

@@ -85,7 +85,7 @@ namespace CalnoRel
                     }                    
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 bRet = false;
             }
@@ -111,7 +111,7 @@ namespace CalnoRel
                 // still waits until the next day.
                 key.SetValue("UpdateTime", DateTime.Now.AddDays(1).ToString(new CultureInfo("en-US", true)));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally
@@ -202,7 +202,7 @@ namespace CalnoRel
                     bRet = true;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally

@@ -135,8 +135,7 @@ namespace CalnoRel
         /// </summary>
         public uint GetVkmDataSize(byte[] bytes)
         {
-            uint result = (uint)BitConverter.ToInt32(bytes, 35);
-            return result;
+            return (uint)BitConverter.ToInt32(bytes, 35);
         }
 
         internal String GetVkmFileName(byte[] stream)
@@ -476,19 +475,18 @@ namespace CalnoRel
                                 PageState.VkmOffset = (uint)(Utils.CreateInt(button_function_data_1[i], button_function_data_2[i]) - (VKS_PAGE_SIZE + _header.num_pages_enabled * VKS_PAGE_SIZE));
 
                                 // Get VKM and set its button ID, too.
-                                var VKMb = GetVkmAndSetButtonId(PageState.VkmOffset, (Buttons)i);
-                                byte[] bytes_1 = VKMb.Data;
+                                byte[] vkmData = GetVkmAndSetButtonId(PageState.VkmOffset, (Buttons)i).Data;
 
                                 // An offset with no matching macro yields an empty VKMInfo. Such a
                                 // button is not marked MacroAssigned.
-                                if ((bytes_1 == null) || (bytes_1.Length < VKM_HEADER_SIZE))
+                                if ((vkmData == null) || (vkmData.Length < VKM_HEADER_SIZE))
                                 {
                                     continue;
                                 }
 
                                 PageState.StateId       = TooltipStatesId.MacroAssigned;
                                 PageState.Color         = (Brush)bc.ConvertFromString("#ff5f880f");
-                                PageState.LongText      = GetVkmFileName(bytes_1);
+                                PageState.LongText      = GetVkmFileName(vkmData);
 
                                 VKMInfo vkm = GetVkm(PageState.VkmOffset);
                                 vkm.PageNumber = PageNumber;

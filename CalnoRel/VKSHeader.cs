@@ -93,7 +93,7 @@ namespace CalnoRel
             author = utfStr.GetString(stream, 11, 32).Replace("\0", "");
             file_name = utfStr.GetString(stream, 43, 64).Replace("\0", "");
             comments = utfStr.GetString(stream, 107, 256).Replace("\0", "");
-            num_pages_enabled = (Byte)(stream[363]);
+            num_pages_enabled = stream[363];
             num_macros_loaded = BitConverter.ToUInt16(stream, 364);
             address_library = BitConverter.ToUInt32(stream, 366);
             address_free_space = BitConverter.ToUInt32(stream, 370);
