@@ -182,9 +182,9 @@ namespace CalnoRel
         {
             var sndr = sender as GPButtonTooltip;
             Application.Current.Properties["HoveredTooltip"] = sndr;
-            System.Windows.Point LocationInGroupBoxTool = e.GetPosition(sndr); // This gets the position inside the parent element from the current mouse position
-            System.Windows.Media.HitTestResult VisibilityResultGroupBoxTool = System.Windows.Media.VisualTreeHelper.HitTest(sndr, LocationInGroupBoxTool); // The HitTest function returns a value if the mouse position is inside the control
-            if (VisibilityResultGroupBoxTool != null)
+            System.Windows.Point locationInTooltip = e.GetPosition(sndr); // This gets the position inside the parent element from the current mouse position
+            System.Windows.Media.HitTestResult hitTestResult = System.Windows.Media.VisualTreeHelper.HitTest(sndr, locationInTooltip); // The HitTest function returns a value if the mouse position is inside the control
+            if (hitTestResult != null)
             {
                 MainWindow MainWindowTemp = ((MainWindow)Application.Current.MainWindow);
                 foreach (var GPButtonTooltip in MainWindowTemp.myGPControl.GPButtonTooltipsDictionary)
@@ -198,10 +198,10 @@ namespace CalnoRel
         private void GPTooltip_MouseLeave(object sender, MouseEventArgs e)
         {
             var sndr = sender as GPButtonTooltip;
-            System.Windows.Point LocationInGroupBoxTool = e.GetPosition(sndr); // This gets the position inside the parent element from the current mouse position
-            System.Windows.Media.HitTestResult VisibilityResultGroupBoxTool = System.Windows.Media.VisualTreeHelper.HitTest(sndr, LocationInGroupBoxTool); // The HitTest function returns a value if the mouse position is inside the control
+            System.Windows.Point locationInTooltip = e.GetPosition(sndr); // This gets the position inside the parent element from the current mouse position
+            System.Windows.Media.HitTestResult hitTestResult = System.Windows.Media.VisualTreeHelper.HitTest(sndr, locationInTooltip); // The HitTest function returns a value if the mouse position is inside the control
             // The wheel lies in the adorner layer, outside the tooltip: it stays while the pointer is on it.
-            if (VisibilityResultGroupBoxTool == null && !sndr.WheelMenu.IsMouseOver)
+            if (hitTestResult == null && !sndr.WheelMenu.IsMouseOver)
             {
                 sndr.WheelMenuAdorner.IsAdornerVisible = false;
             }
