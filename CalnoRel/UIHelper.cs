@@ -77,8 +77,6 @@ namespace CalnoRel
             // Confirm parent and childName are valid.
             if (parent == null)
                 return null;
-
-            if (parent == null) return null;
             
             T foundChild = null;
 
@@ -139,8 +137,6 @@ namespace CalnoRel
             // Confirm parent and width are valid.
             if (parent == null)
                 return null;
-
-            if (parent == null) return null;
 
             T foundChild = null;
 
