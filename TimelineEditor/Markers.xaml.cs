@@ -31,9 +31,9 @@ namespace TimelineEditor
             set 
             {
                 if (!value)
-                    BackgoundGrid.Background = Brushes.Transparent;
+                    BackgroundGrid.Background = Brushes.Transparent;
                 else
-                    BackgoundGrid.Background = (ImageBrush)Resources["BGBrush"];
+                    BackgroundGrid.Background = (ImageBrush)Resources["BGBrush"];
                 _IsShowBackground = value;
             }
         }

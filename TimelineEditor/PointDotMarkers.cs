@@ -77,10 +77,10 @@ namespace TimelineEditor
             {
                 if (value == false)
                 {                    
-                    BackgoundGrid.Background = Brushes.Transparent;
+                    BackgroundGrid.Background = Brushes.Transparent;
                 } else
                 {                    
-                    BackgoundGrid.Background = (ImageBrush)this.Resources["BGBrush"];                    
+                    BackgroundGrid.Background = (ImageBrush)this.Resources["BGBrush"];                    
                 }
                 _IsShowBackground = value;
             }

@@ -10,7 +10,7 @@ namespace TimelineEditor
 	/// </summary>
 	public partial class StickButtonControl : UserControl
 	{
-		public static byte DedaultValue = 255;
+		public static byte DefaultValue = 255;
 		public static DependencyProperty BackgroundImageNameProperty =
 			DependencyProperty.Register("BackgroundImageName", typeof(string), typeof(StickButtonControl),
 				new PropertyMetadata(new PropertyChangedCallback(BackgroundImageNamePropertyChanged)));

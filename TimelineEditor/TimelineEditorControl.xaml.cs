@@ -105,7 +105,7 @@ namespace TimelineEditor
             // left branch masks with AND, which only clears bits of the default, and the right
             // branch sets bits with OR. For example, with both modes 1 the result is (default &
             // 0x05) | 0x50.
-            byte tempByte = StickButtonControl.DedaultValue;
+            byte tempByte = StickButtonControl.DefaultValue;
             if(this.LeftStickButton.Mode == 1)
                 tempByte &= 0x05; //turn x and y axis on for left joystick
             else if (this.LeftStickButton.Mode == 2)
@@ -914,7 +914,7 @@ namespace TimelineEditor
 
                 // A new container is started after a frame marker, or after a frame whose presses
                 // and releases cancel each other out.
-                firstLoop = IFNoOpOrFrameMarker(frameToPacket[frame]);
+                firstLoop = IsNoOpOrFrameMarker(frameToPacket[frame]);
                 if (y == 0 && x == 0)
                 {
                     // The centre dot is added only when the container already has dots and this
@@ -938,7 +938,7 @@ namespace TimelineEditor
         /// the set of released IDs with the same count. For example, on 0x09 together with off 0x09
         /// is a no-op.
         /// </summary>
-        private bool IFNoOpOrFrameMarker(List<Packet> frameToPacket)
+        private bool IsNoOpOrFrameMarker(List<Packet> frameToPacket)
         {
             if(frameToPacket.Any(p => p.PacketType == PacketTypes.FrameMarker))
             {
