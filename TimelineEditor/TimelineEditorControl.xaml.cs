@@ -493,7 +493,7 @@ namespace TimelineEditor
                                 value = ((JoystickResource)resultList[i].Resource).StartValue;
                             }
 
-                                markers.AddDot(newContainer, resultList[i].Frame, 100 - VKMHelper.TriggerValueTransformation2(value), true);                         
+                                markers.AddDot(newContainer, resultList[i].Frame, 100 - VKMHelper.TriggerValueToPercent(value), true);                         
                        
                         }
                         else
@@ -505,7 +505,7 @@ namespace TimelineEditor
                             {
                                 value = ((JoystickResource)resultList[i - 1].Resource).EndValue;
                                 value = value == 255 ? ((JoystickResource)resultList[i - 1].Resource).StartValue : value;
-                                markers.AddDot(newContainer, resultList[i].Frame, 100 - VKMHelper.TriggerValueTransformation2(value), true);
+                                markers.AddDot(newContainer, resultList[i].Frame, 100 - VKMHelper.TriggerValueToPercent(value), true);
                             }
                             else
                             {
@@ -636,7 +636,7 @@ namespace TimelineEditor
                             yValue = 75;
                         }
 
-                        Point newPoint = VKMHelper.XYTransformation2(xValue, yValue);
+                        Point newPoint = VKMHelper.StickValueToMarker(xValue, yValue);
 
                         if ((i + 1) <= xResultList.Count)
                         {
@@ -680,7 +680,7 @@ namespace TimelineEditor
 
                             }
                         }
-                        Point newPoint = VKMHelper.XYTransformation2(xValue, yValue);
+                        Point newPoint = VKMHelper.StickValueToMarker(xValue, yValue);
                         markers.AddPoint(newContainer, currFrame, newPoint.X, newPoint.Y, Utils.GetAngle(newPoint.X, newPoint.Y), true);
 
                     }

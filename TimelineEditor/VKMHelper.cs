@@ -25,7 +25,7 @@ namespace TimelineEditor
         private static long _position = 0x00;
 
         /// <summary>
-        /// Stick bounds for the marker-to-output mapping in XYTransformation1; up and left are the
+        /// Stick bounds for the marker-to-output mapping in MarkerToStickValue; up and left are the
         /// larger values, so the axis is inverted.
         /// </summary>
         private const double StickUp = 215;
@@ -109,7 +109,7 @@ namespace TimelineEditor
                     currentFrame = dotsContainer.Frame + dotsContainer.DotsList[i].Frame1;
                     // The slider is inverted before scaling: SliderValue 25 gives 40 + 75 * 1.6 =
                     // 160.
-                    startValue = TriggerValueTransformation1(100 - dotsContainer.DotsList[i].SliderValue);
+                    startValue = PercentToTriggerValue(100 - dotsContainer.DotsList[i].SliderValue);
                     packet = new Packet();
                     // A lone dot sets a fixed value and switches off in the same frame, so it has
                     // no lasting effect beyond that frame.
@@ -129,7 +129,7 @@ namespace TimelineEditor
                     else if (i + 1 < dotsContainer.DotsList.Count)
                     {
                         nextFrame = dotsContainer.Frame + dotsContainer.DotsList[i + 1].Frame1;
-                        nextValue = TriggerValueTransformation1(100 - dotsContainer.DotsList[i + 1].SliderValue);
+                        nextValue = PercentToTriggerValue(100 - dotsContainer.DotsList[i + 1].SliderValue);
                         packet.PacketType = PacketTypes.AnalogOutputValue;
                         // Equal neighbouring values need no ramp, so a fixed value is sent instead
                         // of a zero-change tween.
@@ -315,7 +315,7 @@ namespace TimelineEditor
                     currentFrame = dotsContainer.Frame + dotsContainer.PointDotsList[i].Frame1;
                     // Both axes share the frame of the point; each gets its own packet with a
                     // matching pair of IDs.
-                    xyValue = XYTransformation1(dotsContainer.PointDotsList[i].X, dotsContainer.PointDotsList[i].Y);
+                    xyValue = MarkerToStickValue(dotsContainer.PointDotsList[i].X, dotsContainer.PointDotsList[i].Y);
                     packet = new Packet();
                     if (dotsContainer.PointDotsList.Count == 1)
                     {
@@ -334,7 +334,7 @@ namespace TimelineEditor
                     else if (i + 1 < dotsContainer.PointDotsList.Count)
                     {
                         nextFrame = dotsContainer.Frame + dotsContainer.PointDotsList[i + 1].Frame1;
-                        nextXY = XYTransformation1(dotsContainer.PointDotsList[i + 1].X, dotsContainer.PointDotsList[i + 1].Y);
+                        nextXY = MarkerToStickValue(dotsContainer.PointDotsList[i + 1].X, dotsContainer.PointDotsList[i + 1].Y);
                         packet.PacketType = PacketTypes.AnalogOutputValue;
                         // As with triggers, an unchanged axis gets a fixed value instead of a
                         // zero-change ramp.
@@ -587,25 +587,25 @@ namespace TimelineEditor
             return button == Buttons.LeftStick ? Buttons.LeftStickYaxis : Buttons.RightStickYaxis;
         }
 
-        private static int TriggerValueTransformation1(double val)
+        private static int PercentToTriggerValue(double val)
         {
             // Maps 0..100 to 40..200, e.g. 50 gives 120.
             return (int)(triggerLeft + val * 1.6);
         }
-        public static int TriggerValueTransformation2(double val)
+        public static int TriggerValueToPercent(double val)
         {
             // Inverse of the trigger mapping, e.g. 120 gives 50; truncation may lose one step in a
             // round trip.
-            return (int)((val - 40) / 1.6);
+            return (int)((val - triggerLeft) / 1.6);
         }
 
-        public static Point XYTransformation1(double X, double Y)
+        public static Point MarkerToStickValue(double X, double Y)
         {
             // Maps a marker offset to 215 - offset * 1.17, e.g. offset 100 gives 98; larger
             // offsets give lower values.
             return new Point { X = (int)(StickLeft - X * 1.17), Y = (int)(StickUp - Y * 1.17) };
         }
-        public static Point XYTransformation2(double X, double Y)
+        public static Point StickValueToMarker(double X, double Y)
         {
             // Inverse of the stick mapping; truncation may differ by one from the original offset.
             return new Point { X = (int)((StickLeft - X) / 1.17), Y = (int)((StickUp - Y) / 1.17) };
@@ -647,15 +647,15 @@ namespace TimelineEditor
                 return null;
 
             SortedList normSortedList = new SortedList();
-            bool returnDefaultVal_X = false;
+            bool fillOtherAxis = false;
             ushort frame = 0x0000;
             Packet lastPacketXaxis = null,
-                   currentPacketXaxis = null,
+                   lastPacketYaxis = null,
                    currentTempPacket = null;
             bool isXaxis_Button,
                  lastRead_Xaxis = true,
                  lastRead_Yaxis = true,
-                 waitUntillFinalMacrosFrameForClearStateOfDPad = false;
+                 bothAxesReleased = false;
 
             PacketTypes defaultType = PacketTypes.AnalogOutputValue;
 
@@ -666,10 +666,10 @@ namespace TimelineEditor
                 List<Packet> PacketsInSingleFrameList = ((List<Packet>)stickPacketsSortedList.GetByIndex(index));
                 // A frame with one packet needs the opposite axis filled in.
                 if (PacketsInSingleFrameList.Count < 2)
-                    returnDefaultVal_X = true;
+                    fillOtherAxis = true;
                 else
                 {
-                    returnDefaultVal_X = false;
+                    fillOtherAxis = false;
                     // Two off packets at the start of a frame are copied as they are and stored as
                     // the last state of both axes.
                     if ((PacketsInSingleFrameList[0].PacketType == PacketTypes.AnalogDACOff &&
@@ -684,12 +684,12 @@ namespace TimelineEditor
                         if (isXaxis_Button)
                         {
                             lastPacketXaxis = PacketsInSingleFrameList[0];
-                            currentPacketXaxis = PacketsInSingleFrameList[1];
+                            lastPacketYaxis = PacketsInSingleFrameList[1];
                         }
                         else // isYaxis_Button
                         {
                             lastPacketXaxis = PacketsInSingleFrameList[1];
-                            currentPacketXaxis = PacketsInSingleFrameList[0];
+                            lastPacketYaxis = PacketsInSingleFrameList[0];
                         }
                         continue;
                     }
@@ -707,7 +707,7 @@ namespace TimelineEditor
                         // in the first frame every axis gets a value: a missing opposite axis gets the rest position
                         JoystickResource r = (JoystickResource)packet.Resource;
 
-                        if (returnDefaultVal_X)
+                        if (fillOtherAxis)
                         {
                             currentTempPacket = new Packet();
                             currentTempPacket.Frame = frame;
@@ -733,17 +733,17 @@ namespace TimelineEditor
                                 // An off on one axis while the other is already off marks both
                                 // axes as released, so the final off is kept.
                                 if (lastRead_Yaxis)
-                                    waitUntillFinalMacrosFrameForClearStateOfDPad = true;
+                                    bothAxesReleased = true;
                                 lastRead_Xaxis = true;
                             }
                             else
                             {
                                 if (lastRead_Xaxis)
-                                    waitUntillFinalMacrosFrameForClearStateOfDPad = true;
+                                    bothAxesReleased = true;
                                 lastRead_Yaxis = true;
                             }
                             //unless both axes are off, an off packet before the last frame is replaced by the rest position
-                            if (index < stickPacketsSortedList.Count - 1 && !waitUntillFinalMacrosFrameForClearStateOfDPad)
+                            if (index < stickPacketsSortedList.Count - 1 && !bothAxesReleased)
                             {
                                 packet.PacketType = PacketTypes.AnalogOutputValue;
                                 ((JoystickResource)packet.Resource).Tween = 0;
@@ -758,7 +758,7 @@ namespace TimelineEditor
                             else
                                 lastRead_Yaxis = false;
                         }
-                        if (returnDefaultVal_X)
+                        if (fillOtherAxis)
                         {
                             ushort _Tween = 0;
                             byte _StartValue = 0;
@@ -766,25 +766,25 @@ namespace TimelineEditor
 
                             // The other axis's last stored packet supplies the value to carry into
                             // this frame.
-                            JoystickResource res = !isXaxis_Button ? ((JoystickResource)lastPacketXaxis.Resource) : ((JoystickResource)currentPacketXaxis.Resource);
-                            Packet currertJoystickPacket = !isXaxis_Button ? lastPacketXaxis : currentPacketXaxis;
+                            JoystickResource res = !isXaxis_Button ? ((JoystickResource)lastPacketXaxis.Resource) : ((JoystickResource)lastPacketYaxis.Resource);
+                            Packet otherAxisPacket = !isXaxis_Button ? lastPacketXaxis : lastPacketYaxis;
 
-                            if (waitUntillFinalMacrosFrameForClearStateOfDPad)
+                            if (bothAxesReleased)
                             {
                                 _Tween = 0; _StartValue = 0x00; _EndValue = 0x00;
                                 defaultType = PacketTypes.AnalogDACOff;
                                 lastRead_Xaxis = true;
                                 lastRead_Yaxis = true;
-                                waitUntillFinalMacrosFrameForClearStateOfDPad = false;
+                                bothAxesReleased = false;
                             }
                             else if (res.Tween != 0) // ReCalculate Tween values
                             {
                                 // if the last read packet is off, only the rest position is needed
-                                if (currertJoystickPacket.PacketType != PacketTypes.AnalogDACOff)
+                                if (otherAxisPacket.PacketType != PacketTypes.AnalogDACOff)
                                 {
                                     // Remaining ramp length: a 20-frame tween starting at frame
                                     // 10, seen at frame 16, leaves 10 + 20 - 16 = 14.
-                                    _Tween = (ushort)(((!isXaxis_Button ? lastPacketXaxis.Frame : currentPacketXaxis.Frame) + res.Tween) - frame);
+                                    _Tween = (ushort)(((!isXaxis_Button ? lastPacketXaxis.Frame : lastPacketYaxis.Frame) + res.Tween) - frame);
                                     ushort newRes_Tween = (ushort)(res.Tween - _Tween);
                                     // Fraction of the ramp already run, used to split the value
                                     // range at this frame.
@@ -821,7 +821,7 @@ namespace TimelineEditor
                             }
                             else
                             {
-                                if (currertJoystickPacket.PacketType != PacketTypes.AnalogDACOff)
+                                if (otherAxisPacket.PacketType != PacketTypes.AnalogDACOff)
                                 {
                                     _Tween = res.Tween;
                                     _StartValue = res.StartValue;
@@ -856,7 +856,7 @@ namespace TimelineEditor
                     if (currentTempPacket != null)
                     {
                         if (isXaxis_Button)
-                            currentPacketXaxis = currentTempPacket;
+                            lastPacketYaxis = currentTempPacket;
                         else
                             lastPacketXaxis = currentTempPacket;
                     }
@@ -864,11 +864,11 @@ namespace TimelineEditor
                     if (isXaxis_Button)
                         lastPacketXaxis = packet;
                     else
-                        currentPacketXaxis = packet;
+                        lastPacketYaxis = packet;
 
                     AddPacket(ref normSortedList, packet, frame);
                     // The filled-in packet follows the original in the same frame.
-                    if (returnDefaultVal_X)
+                    if (fillOtherAxis)
                         AddPacket(ref normSortedList, currentTempPacket, frame);
                     currentTempPacket = null;
                 }
