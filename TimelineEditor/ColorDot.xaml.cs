@@ -14,11 +14,11 @@ namespace TimelineEditor
         /// Each dot is 9 px wide, so +4.5 takes the left dot's centre. 10 px make one frame, and
         /// the int division truncates: LeftPosition 20 gives 24 / 10 = frame 2.
         /// </summary>
-        public int Frame1 { get { return ((int)((LeftPosition + 4.5))) / 10; } }
+        public int Frame1 { get { return ((int)((LeftPosition + 4.5))) / Settings.OneDivision; } }
         /// <summary>
         /// Same rule from the right dot's centre: RightPosition 55 gives 50 / 10 = frame 5.
         /// </summary>
-        public int Frame2 { get { return ((int)((RightPosition - 4.5))) / 10; } }
+        public int Frame2 { get { return ((int)((RightPosition - 4.5))) / Settings.OneDivision; } }
         public Color Color
         {
             get { return _Color; }

@@ -46,7 +46,7 @@ public partial class DotsContainer : UserControl
         {
             // Adds half the canvas height to LeftPosition and divides by 10, truncating toward
             // zero. Example: LeftPosition 35 and Height 30 give (35 + 15) / 10 = 5.
-            return ((int)((LeftPosition + (DotsContainerCanvas.Height / 2)) / 10));
+            return ((int)((LeftPosition + (DotsContainerCanvas.Height / 2)) / Settings.OneDivision));
         }
     }
 

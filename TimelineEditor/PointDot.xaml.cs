@@ -35,8 +35,8 @@ namespace TimelineEditor
         /// 8.5 is half the 17 px width. 10 px make one frame, truncated: LeftPosition 21.5 gives 30
         /// / 10 = frame 3.
         /// </summary>
-        public int Frame1 { get { return ((int)((LeftPosition + 8.5))) / 10; } }
-        public int Frame2 { get { return ((int)((RightPosition - 8.5))) / 10; } }
+        public int Frame1 { get { return ((int)((LeftPosition + 8.5))) / Settings.OneDivision; } }
+        public int Frame2 { get { return ((int)((RightPosition - 8.5))) / Settings.OneDivision; } }
         public double X = 75;
         public double Y = 75;
 

@@ -5,7 +5,7 @@ namespace TimelineEditor
     public class Settings
     {
         /// <summary>
-        /// Timeline pixels per frame; Dot divides its edge positions by this to get frame numbers.
+        /// Timeline pixels per frame; the markers divide their edge positions by this to get frame numbers.
         /// </summary>
         public const int OneDivision = 10;
 

@@ -28,7 +28,7 @@ namespace TimelineEditor
 		/// Setting Mode to this starting value does nothing, so the initial BackgroundImageName
 		/// must already match it.
 		/// </summary>
-		byte mode = 1;
+		byte mode = (byte)JoystickAxisMode.XY;
 		public byte Mode
 		{
 			get { return mode; }

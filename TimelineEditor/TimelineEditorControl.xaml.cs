@@ -106,22 +106,22 @@ namespace TimelineEditor
             // branch sets bits with OR. For example, with both modes 1 the result is (default &
             // 0x05) | 0x50.
             byte tempByte = StickButtonControl.DefaultValue;
-            if(this.LeftStickButton.Mode == 1)
+            if(this.LeftStickButton.Mode == (byte)JoystickAxisMode.XY)
                 tempByte &= 0x05; //turn x and y axis on for left joystick
-            else if (this.LeftStickButton.Mode == 2)
+            else if (this.LeftStickButton.Mode == (byte)JoystickAxisMode.X)
                 tempByte &= 0x01; //turn x axis on for left joystick
-            else if (this.LeftStickButton.Mode == 3)
+            else if (this.LeftStickButton.Mode == (byte)JoystickAxisMode.Y)
                 tempByte &= 0x04; //turn y axis on for left joystick
             else
                 tempByte &= 0xAA; //turn both axis off for left joystick
             
             // OR here never clears a bit that the left-stick step left set, so the left-stick bits
             // survive this step.
-            if (this.RightStickButton.Mode == 1)
+            if (this.RightStickButton.Mode == (byte)JoystickAxisMode.XY)
                 tempByte |= 0x50; //turn x,y, axis on for right joystick
-            else if (this.RightStickButton.Mode == 2)
+            else if (this.RightStickButton.Mode == (byte)JoystickAxisMode.X)
                 tempByte |= 0x10; //turn x axis on for right stick
-            else if (this.RightStickButton.Mode == 3)
+            else if (this.RightStickButton.Mode == (byte)JoystickAxisMode.Y)
                 tempByte |= 0x40; //turn y axis on fo right stick
             else
                 tempByte |= 0xAA; //turn both axis off for right stick
@@ -149,7 +149,7 @@ namespace TimelineEditor
 
             // A file shorter than 512 bytes cannot hold a header, so it is rejected before any
             // deserialization is attempted.
-            if (vkmFile.Length >= 512)
+            if (vkmFile.Length >= VKMHeader.HeaderSize)
             {
                 vKMHeader.DeSerialize(vkmFile);
             }
@@ -161,7 +161,7 @@ namespace TimelineEditor
 
             // The header is checked against the actual body length, which is the file length minus
             // the 512 header bytes.
-            ret = VKMHelper.ValidateVKMHeader(vKMHeader, vkmFile.Length - 512);
+            ret = VKMHelper.ValidateVKMHeader(vKMHeader, vkmFile.Length - VKMHeader.HeaderSize);
             if (ret != (int)VKMValidation.VKM_OK)
             {
                 return ret;
@@ -170,9 +170,9 @@ namespace TimelineEditor
             // A file of exactly 512 bytes gives an empty body, and that empty body is still passed
             // to the body check.
             var body = new byte[] { };
-            if (vkmFile.Length > 512)
+            if (vkmFile.Length > VKMHeader.HeaderSize)
             {
-                body = vkmFile.Skip(512).Take(vkmFile.Length - 512).ToArray();
+                body = vkmFile.Skip(VKMHeader.HeaderSize).Take(vkmFile.Length - VKMHeader.HeaderSize).ToArray();
             }
             ret = VKMHelper.ValidateVKMBody(body);
             // A body with no closing 0xFF is still accepted as valid.
@@ -211,36 +211,36 @@ namespace TimelineEditor
             //cool now processing
             if ((header.JoystickAxisModes & VKMHeader.LEFT_STICK_BOTH_AXIS_BITMASK) == VKMHeader.LEFT_STICK_BOTH_AXIS_BITMASK)
             {
-                LeftStickButton.Mode = 1;
+                LeftStickButton.Mode = (byte)JoystickAxisMode.XY;
             }
             else if ((header.JoystickAxisModes & VKMHeader.LEFT_STICK_X_AXIS_BITMASK) == VKMHeader.LEFT_STICK_X_AXIS_BITMASK)
             {
-                LeftStickButton.Mode = 2;
+                LeftStickButton.Mode = (byte)JoystickAxisMode.X;
             }
             else if ((header.JoystickAxisModes & VKMHeader.LEFT_STICK_Y_AXIS_BITMASK) == VKMHeader.LEFT_STICK_Y_AXIS_BITMASK)
             {
-                LeftStickButton.Mode = 3;
+                LeftStickButton.Mode = (byte)JoystickAxisMode.Y;
             }
             else
             {
-                LeftStickButton.Mode = 4;
+                LeftStickButton.Mode = (byte)JoystickAxisMode.None;
             }
 
             if ((header.JoystickAxisModes & VKMHeader.RIGHT_STICK_BOTH_AXIS_BITMASK) == VKMHeader.RIGHT_STICK_BOTH_AXIS_BITMASK)
             {
-                RightStickButton.Mode = 1;
+                RightStickButton.Mode = (byte)JoystickAxisMode.XY;
             }
             else if ((header.JoystickAxisModes & VKMHeader.RIGHT_STICK_X_AXIS_BITMASK) == VKMHeader.RIGHT_STICK_X_AXIS_BITMASK)
             {
-                RightStickButton.Mode = 2;
+                RightStickButton.Mode = (byte)JoystickAxisMode.X;
             }
             else if ((header.JoystickAxisModes & VKMHeader.RIGHT_STICK_Y_AXIS_BITMASK) == VKMHeader.RIGHT_STICK_Y_AXIS_BITMASK)
             {
-                RightStickButton.Mode = 3;
+                RightStickButton.Mode = (byte)JoystickAxisMode.Y;
             }
             else
             {
-                RightStickButton.Mode = 4;
+                RightStickButton.Mode = (byte)JoystickAxisMode.None;
             }
 
             string fileName;
@@ -837,38 +837,38 @@ namespace TimelineEditor
                 // releases one direction and presses another ends up pressed.
                 foreach(Packet packet in frameToPacket[frame].OrderBy(p => p, new DigitalOnPacketsLast()))
                 {
-                    if (packet.Resource.ResourceID == 0x09 && packet.PacketType == PacketTypes.DigitalValueOn)
+                    if (packet.Resource.ResourceID == (byte)Buttons.DpadUP && packet.PacketType == PacketTypes.DigitalValueOn)
                     {
                         x = -1;
                     }
-                    else if (packet.Resource.ResourceID == 0x09 && packet.PacketType == PacketTypes.DigitalValueOff)
+                    else if (packet.Resource.ResourceID == (byte)Buttons.DpadUP && packet.PacketType == PacketTypes.DigitalValueOff)
                     {
                         x = 0;
                     }
 
-                    if (packet.Resource.ResourceID == 0x0C && packet.PacketType == PacketTypes.DigitalValueOn)
+                    if (packet.Resource.ResourceID == (byte)Buttons.DpadRIGHT && packet.PacketType == PacketTypes.DigitalValueOn)
                     {
                         y = 1;
                     }
-                    else if (packet.Resource.ResourceID == 0x0C && packet.PacketType == PacketTypes.DigitalValueOff)
+                    else if (packet.Resource.ResourceID == (byte)Buttons.DpadRIGHT && packet.PacketType == PacketTypes.DigitalValueOff)
                     {
                         y = 0;
                     }
 
-                    if (packet.Resource.ResourceID == 0x0A && packet.PacketType == PacketTypes.DigitalValueOn)
+                    if (packet.Resource.ResourceID == (byte)Buttons.DpadDOWN && packet.PacketType == PacketTypes.DigitalValueOn)
                     {
                         x = 1;
                     }
-                    else if (packet.Resource.ResourceID == 0x0A && packet.PacketType == PacketTypes.DigitalValueOff)
+                    else if (packet.Resource.ResourceID == (byte)Buttons.DpadDOWN && packet.PacketType == PacketTypes.DigitalValueOff)
                     {
                         x = 0;
                     }
 
-                    if (packet.Resource.ResourceID == 0x0B && packet.PacketType == PacketTypes.DigitalValueOn)
+                    if (packet.Resource.ResourceID == (byte)Buttons.DpadLEFT && packet.PacketType == PacketTypes.DigitalValueOn)
                     {
                         y = -1;
                     }
-                    else if (packet.Resource.ResourceID == 0x0B && packet.PacketType == PacketTypes.DigitalValueOff)
+                    else if (packet.Resource.ResourceID == (byte)Buttons.DpadLEFT && packet.PacketType == PacketTypes.DigitalValueOff)
                     {
                         y = 0;
                     }
@@ -1082,8 +1082,8 @@ namespace TimelineEditor
             this.UpdateWidth(2000);
             this.MarkersGrid.Width = 2000;
 
-            this.LeftStickButton.Mode = 1;
-            this.RightStickButton.Mode = 1;
+            this.LeftStickButton.Mode = (byte)JoystickAxisMode.XY;
+            this.RightStickButton.Mode = (byte)JoystickAxisMode.XY;
 
         }
 
@@ -1381,17 +1381,17 @@ namespace TimelineEditor
             // axes, X, Y, and off.
             switch(button.Mode)
             {
-                case 1:
-                    button.Mode = 2; //set to x axis
+                case (byte)JoystickAxisMode.XY:
+                    button.Mode = (byte)JoystickAxisMode.X; //set to x axis
                     break;
-                case 2:
-                    button.Mode = 3; //set to y axis
+                case (byte)JoystickAxisMode.X:
+                    button.Mode = (byte)JoystickAxisMode.Y; //set to y axis
                     break;
-                case 3:
-                    button.Mode = 4; //set to no output
+                case (byte)JoystickAxisMode.Y:
+                    button.Mode = (byte)JoystickAxisMode.None; //set to no output
                     break;
-                case 4:
-                    button.Mode = 1; //set to both axis
+                case (byte)JoystickAxisMode.None:
+                    button.Mode = (byte)JoystickAxisMode.XY; //set to both axis
                     break;
             }
             IsSomethingChanged = true;
@@ -1402,17 +1402,17 @@ namespace TimelineEditor
 
             switch (button.Mode)
             {
-                case 1:
-                    button.Mode = 2; //set to x axis
+                case (byte)JoystickAxisMode.XY:
+                    button.Mode = (byte)JoystickAxisMode.X; //set to x axis
                     break;
-                case 2:
-                    button.Mode = 3; //set to y axis
+                case (byte)JoystickAxisMode.X:
+                    button.Mode = (byte)JoystickAxisMode.Y; //set to y axis
                     break;
-                case 3:
-                    button.Mode = 4; //set to no output
+                case (byte)JoystickAxisMode.Y:
+                    button.Mode = (byte)JoystickAxisMode.None; //set to no output
                     break;
-                case 4:
-                    button.Mode = 1; //set to both axis
+                case (byte)JoystickAxisMode.None:
+                    button.Mode = (byte)JoystickAxisMode.XY; //set to both axis
                     break;
             }
             IsSomethingChanged = true;
