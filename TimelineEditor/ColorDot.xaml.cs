@@ -28,7 +28,7 @@ namespace TimelineEditor
                 _Color = value;
                 SolidColorBrush fillEffect = new SolidColorBrush();
                 fillEffect.Color = _Color;
-                Brush br = ColorDot1.Fill = ColorDot2.Fill = fillEffect;
+                ColorDot1.Fill = ColorDot2.Fill = fillEffect;
                 HLine.Background = fillEffect;
             }
         }

@@ -10,14 +10,14 @@ namespace TimelineEditor
 {
     public partial class ColorMarkers
     {
-        private TimelineEditor.ColorDot CurrentDot;
-        private TimelineEditor.ColorDot PrevDot;
+        private ColorDot CurrentDot;
+        private ColorDot PrevDot;
         private bool doDrag;
         private bool doRightDrag;
         private bool isMoved;
         private Point p;
         public static readonly DependencyProperty xWidthProperty = DependencyProperty.Register("xWidth",
-            typeof (double), typeof (TimelineEditor.ColorMarkers), new PropertyMetadata(xWidthPropertyChanged));
+            typeof (double), typeof (ColorMarkers), new PropertyMetadata(xWidthPropertyChanged));
 
         public double xWidth
         {
@@ -46,7 +46,7 @@ namespace TimelineEditor
         /// </summary>
         private static void xWidthPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var MyUserControl = d as TimelineEditor.ColorMarkers;
+            var MyUserControl = d as ColorMarkers;
             if (MyUserControl != null)
             {
                 if (MyUserControl.WidthChanged != null)
@@ -68,14 +68,14 @@ namespace TimelineEditor
         /// Only exact ColorDot children are listed, which leaves out the colour picker that shares
         /// the canvas.
         /// </summary>
-        public List<TimelineEditor.ColorDot> MarkersList
+        public List<ColorDot> MarkersList
         {
             get
             {
-                var _list = new List<TimelineEditor.ColorDot>();
+                var _list = new List<ColorDot>();
                 foreach (UIElement child in ParentCanvas.Children)
-                    if (child.GetType() == typeof (TimelineEditor.ColorDot))
-                        _list.Add((TimelineEditor.ColorDot) child);
+                    if (child.GetType() == typeof (ColorDot))
+                        _list.Add((ColorDot) child);
 
                 return _list;
             }
@@ -85,16 +85,16 @@ namespace TimelineEditor
         {
             var count = ParentCanvas.Children.Count - 1;
             for (var index = count; index > 0; index--)
-                if (ParentCanvas.Children[index].GetType() == typeof (TimelineEditor.ColorDot))
+                if (ParentCanvas.Children[index].GetType() == typeof (ColorDot))
                 {
-                    var dot = (TimelineEditor.ColorDot) ParentCanvas.Children[index];
+                    var dot = (ColorDot) ParentCanvas.Children[index];
                     ParentCanvas.Children.Remove(dot);
                 }
 
             colorPicker.Visibility = Visibility.Hidden;
         }
 
-        private TimelineEditor.ColorPicker colorPicker = new TimelineEditor.ColorPicker();
+        private ColorPicker colorPicker = new ColorPicker();
 
         public ColorMarkers()
         {
@@ -144,7 +144,7 @@ namespace TimelineEditor
                             control.ClosePopups();
                             return;
                         }
-                        var dot = new TimelineEditor.ColorDot();
+                        var dot = new ColorDot();
                         dot.MouseRightButtonDown += dot_MouseRightButtonDown;
                         dot.MouseLeftButtonDown += dot_MouseLeftButtonDown;
                         dot.MouseLeftButtonUp += dot_MouseLeftButtonUp;
@@ -187,7 +187,7 @@ namespace TimelineEditor
         /// </summary>
         public void AddDot(int Frame1, int Frame2, Color color)
         {
-            TimelineEditor.ColorDot dot = new TimelineEditor.ColorDot();
+            ColorDot dot = new ColorDot();
             dot.MouseRightButtonDown += dot_MouseRightButtonDown;
             dot.MouseLeftButtonDown += dot_MouseLeftButtonDown;
             dot.MouseLeftButtonUp += dot_MouseLeftButtonUp;
@@ -223,13 +223,13 @@ namespace TimelineEditor
 
         private void dot_FocusableChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            CurrentDot = (TimelineEditor.ColorDot) sender;
+            CurrentDot = (ColorDot) sender;
             UpdateZindex();
         }
 
         private void dot_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            CurrentDot = (TimelineEditor.ColorDot) sender;
+            CurrentDot = (ColorDot) sender;
         }
 
         /// <summary>
@@ -242,7 +242,7 @@ namespace TimelineEditor
 
         private void dot_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            CurrentDot = (TimelineEditor.ColorDot) sender;
+            CurrentDot = (ColorDot) sender;
             if (e.RightButton == System.Windows.Input.MouseButtonState.Pressed && doRightDrag)
             {
                 CloseColorPicker();
@@ -281,7 +281,7 @@ namespace TimelineEditor
 
         private void dot_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            CurrentDot = (TimelineEditor.ColorDot) sender;
+            CurrentDot = (ColorDot) sender;
             CurrentDot.ReleaseMouseCapture();
 
             if (PopupIsOpened)
@@ -293,7 +293,7 @@ namespace TimelineEditor
             // the picker.
             if (isMoved)
             {
-                CurrentDot.SetValue(Canvas.LeftProperty, (double) GetShiftPosition((double) Canvas.GetLeft(CurrentDot)));
+                CurrentDot.SetValue(Canvas.LeftProperty, (double) GetShiftPosition(Canvas.GetLeft(CurrentDot)));
                 CurrentDot.LeftPosition = Canvas.GetLeft(CurrentDot);
                 CurrentDot.RightPosition = CurrentDot.LeftPosition + CurrentDot.Grid.Width;
                 UnionDots();
@@ -309,7 +309,7 @@ namespace TimelineEditor
         private void dot_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             PrevDot = CurrentDot;
-            CurrentDot = (TimelineEditor.ColorDot) sender;
+            CurrentDot = (ColorDot) sender;
             CurrentDot.Focus();
             UpdateZindex();
             CurrentDot.CaptureMouse();
@@ -320,7 +320,7 @@ namespace TimelineEditor
         private void dot_MouseRightButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             doRightDrag = false;
-            CurrentDot = (TimelineEditor.ColorDot) sender;
+            CurrentDot = (ColorDot) sender;
             CurrentDot.ReleaseMouseCapture();
             // Snapping the width gives a width of the form frames*10+9, matching AddDot. A dragged
             // width of 57 gives 61-2=59. The guard skips widths that would snap to zero or less.
@@ -346,7 +346,7 @@ namespace TimelineEditor
         private void dot_MouseRightButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             PrevDot = CurrentDot;
-            CurrentDot = (TimelineEditor.ColorDot) sender;
+            CurrentDot = (ColorDot) sender;
             CurrentDot.CaptureMouse();
             this.doRightDrag = true;
             UpdateZindex();
@@ -360,7 +360,7 @@ namespace TimelineEditor
         {
             if (e.Key == System.Windows.Input.Key.Delete)
             {
-                this.ParentCanvas.Children.Remove((TimelineEditor.ColorDot) sender);
+                this.ParentCanvas.Children.Remove((ColorDot) sender);
                 CloseColorPicker();
             }
         }
@@ -431,7 +431,7 @@ namespace TimelineEditor
         {
             if (CurrentDot != null)
             {
-                foreach (TimelineEditor.ColorDot dot in MarkersList)
+                foreach (ColorDot dot in MarkersList)
                 {
                     if (dot.Name != CurrentDot.Name && dot.LeftPosition >= CurrentDot.LeftPosition &&
                         dot.LeftPosition < (CurrentDot.RightPosition - 10))
@@ -479,7 +479,7 @@ namespace TimelineEditor
 
         private bool IsExistsDot(double x)
         {
-            foreach (TimelineEditor.ColorDot dot in MarkersList)
+            foreach (ColorDot dot in MarkersList)
             {
                 if (Canvas.GetLeft(dot) == x)
                     return true;

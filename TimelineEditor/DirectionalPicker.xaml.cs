@@ -113,10 +113,8 @@ namespace TimelineEditor
 
         private void Ellipse_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            double tempX = 0;
-            double tempY = 0;
-            tempX = e.GetPosition(CanvasControl).X;
-            tempY = e.GetPosition(CanvasControl).Y;
+            double tempX = e.GetPosition(CanvasControl).X;
+            double tempY = e.GetPosition(CanvasControl).Y;
 
             // A click counts only inside the 150 × 150 square. The thumb's top-left goes to the
             // click point.

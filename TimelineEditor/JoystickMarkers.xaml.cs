@@ -111,12 +111,12 @@ namespace TimelineEditor
         /// </summary>
         private void Markers_WidthChanged(object sender, Markers.WidthChangedEventArgs e)
         {
-            xWidth = ParentCanvas.Width = PointDots.Width = Dots.Width = (double)e.Width;
+            xWidth = ParentCanvas.Width = PointDots.Width = Dots.Width = e.Width;
         }
 
         private void PointMarkers_WidthChanged(object sender, PointDotMarkers.WidthChangedEventArgs e)
         {
-            xWidth = ParentCanvas.Width = PointDots.Width = Dots.Width = (double)e.Width;
+            xWidth = ParentCanvas.Width = PointDots.Width = Dots.Width = e.Width;
         }
     }
 }

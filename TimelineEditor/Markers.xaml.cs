@@ -445,7 +445,7 @@ namespace TimelineEditor
                         }
                         else
                         {
-                            DotsParentCanvas.Children.Remove((Dot)CurrentDot);
+                            DotsParentCanvas.Children.Remove(CurrentDot);
                             CurrentDot = dot;
                         }
                     }

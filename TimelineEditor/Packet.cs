@@ -5,7 +5,7 @@ using System.Text;
 
 namespace TimelineEditor
 {
-	public class Packet:System.Object
+	public class Packet
 	{
 		public ushort Frame = 0;
 		public PacketTypes PacketType = PacketTypes.None;
@@ -24,7 +24,7 @@ namespace TimelineEditor
 		}
 	}
 
-	public abstract class Resource : Object
+	public abstract class Resource
 	{
 		public byte ResourceID;
 		public virtual byte[] Serialize()

@@ -300,7 +300,7 @@ namespace TimelineEditor
             }
             else
             {
-                double tmpLeft = this.GetPointDotShiftPosition(Canvas.GetLeft((UIElement)this.CurrentPDC)) - leftShift;
+                double tmpLeft = this.GetPointDotShiftPosition(Canvas.GetLeft(this.CurrentPDC)) - leftShift;
 
                 // Same -5 limit as during the drag; after a move the container snaps to the grid,
                 // then overlaps are merged.

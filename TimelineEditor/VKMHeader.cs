@@ -35,13 +35,13 @@ namespace TimelineEditor
 		public byte[] Serialize()
 		{
 			// Every byte starts as 0xFF, and bytes after offset 392 stay 0xFF.
-			byte[] data = new byte[(int)VKMHeader.HeaderSize];
+			byte[] data = new byte[HeaderSize];
 			int index;
 			for (index = 0; index < data.Length; index++)
-				data[index] = (byte)0xFF;
+				data[index] = 0xFF;
 			
 			byte[] temp = null;
-			System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
+			UTF8Encoding encoding = new UTF8Encoding();
 
 			temp = new byte[1] { Version };
 			Array.Copy(temp, 0, data, index=0, temp.Length);
@@ -80,7 +80,6 @@ namespace TimelineEditor
 			temp = new byte[1] { LoopSettings };
 			Array.Copy(temp, 0, data, ++index, temp.Length);
 
-			temp = null;
 			return data;
 		}
 
@@ -90,7 +89,7 @@ namespace TimelineEditor
 		/// </summary>
 		public void DeSerialize(byte[] bytes)
 		{		
-			System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
+			UTF8Encoding encoding = new UTF8Encoding();
 
 			Version = bytes[0];
 			Date = encoding.GetString(bytes, 1, 10).Replace("\0", "");

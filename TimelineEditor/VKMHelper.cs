@@ -118,7 +118,7 @@ namespace TimelineEditor
                         packet.PacketType = PacketTypes.AnalogOutputValue;
                         // Tween 0 means a fixed value; EndValue 255 is written for every untweened
                         // packet.
-                        packet.Resource = new JoystickResource { ResourceID = (byte)button, Tween = (ushort)0, StartValue = (byte)startValue, EndValue = 255 };
+                        packet.Resource = new JoystickResource { ResourceID = (byte)button, Tween = 0, StartValue = (byte)startValue, EndValue = 255 };
                         AddPacket(ref frames, packet, currentFrame);
 
                         packet = new Packet();
@@ -134,7 +134,7 @@ namespace TimelineEditor
                         // Equal neighbouring values need no ramp, so a fixed value is sent instead
                         // of a zero-change tween.
                         if (startValue == nextValue)
-                            packet.Resource = new JoystickResource { ResourceID = (byte)button, Tween = (ushort)0, StartValue = (byte)startValue, EndValue = 255 };
+                            packet.Resource = new JoystickResource { ResourceID = (byte)button, Tween = 0, StartValue = (byte)startValue, EndValue = 255 };
                         else
                             packet.Resource = new JoystickResource { ResourceID = (byte)button, Tween = (ushort)(nextFrame - currentFrame), StartValue = (byte)startValue, EndValue = (byte)nextValue };
                         AddPacket(ref frames, packet, currentFrame);
@@ -320,12 +320,12 @@ namespace TimelineEditor
                     if (dotsContainer.PointDotsList.Count == 1)
                     {
                         packet.PacketType = PacketTypes.AnalogOutputValue;
-                        packet.Resource = new JoystickResource { ResourceID = (byte)GetXaxisButton(button), Tween = (ushort)0, StartValue = (byte)xyValue.X, EndValue = 255 };
+                        packet.Resource = new JoystickResource { ResourceID = (byte)GetXaxisButton(button), Tween = 0, StartValue = (byte)xyValue.X, EndValue = 255 };
                         AddPacket(ref frames, packet, currentFrame);
 
                         packet = new Packet();
                         packet.PacketType = PacketTypes.AnalogOutputValue;
-                        packet.Resource = new JoystickResource { ResourceID = (byte)GetYaxisButton(button), Tween = (ushort)0, StartValue = (byte)xyValue.Y, EndValue = 255 };
+                        packet.Resource = new JoystickResource { ResourceID = (byte)GetYaxisButton(button), Tween = 0, StartValue = (byte)xyValue.Y, EndValue = 255 };
                         AddPacket(ref frames, packet, currentFrame);
 
                         // A single point is set and switched off in the same frame.
@@ -339,7 +339,7 @@ namespace TimelineEditor
                         // As with triggers, an unchanged axis gets a fixed value instead of a
                         // zero-change ramp.
                         if (xyValue.X == nextXY.X)
-                            packet.Resource = new JoystickResource { ResourceID = (byte)GetXaxisButton(button), Tween = (ushort)0, StartValue = (byte)xyValue.X, EndValue = 255 };
+                            packet.Resource = new JoystickResource { ResourceID = (byte)GetXaxisButton(button), Tween = 0, StartValue = (byte)xyValue.X, EndValue = 255 };
                         else
                             packet.Resource = new JoystickResource { ResourceID = (byte)GetXaxisButton(button), Tween = (ushort)(nextFrame - currentFrame), StartValue = (byte)xyValue.X, EndValue = (byte)nextXY.X };
                         AddPacket(ref frames, packet, currentFrame);
@@ -347,7 +347,7 @@ namespace TimelineEditor
                         packet = new Packet();
                         packet.PacketType = PacketTypes.AnalogOutputValue;
                         if (xyValue.Y == nextXY.Y)
-                            packet.Resource = new JoystickResource { ResourceID = (byte)GetYaxisButton(button), Tween = (ushort)0, StartValue = (byte)xyValue.Y, EndValue = 255 };
+                            packet.Resource = new JoystickResource { ResourceID = (byte)GetYaxisButton(button), Tween = 0, StartValue = (byte)xyValue.Y, EndValue = 255 };
                         else
                             packet.Resource = new JoystickResource { ResourceID = (byte)GetYaxisButton(button), Tween = (ushort)(nextFrame - currentFrame), StartValue = (byte)xyValue.Y, EndValue = (byte)nextXY.Y };
                         AddPacket(ref frames, packet, currentFrame);
@@ -528,8 +528,7 @@ namespace TimelineEditor
         {
             // Cleared so an early failure does not return a position from an earlier call.
             _position = 0x00;
-            int result = 0;
-            result = ValidateVKMBody(byteArray);
+            int result = ValidateVKMBody(byteArray);
             position = _position;
             return result;
         }

@@ -176,10 +176,7 @@ namespace TimelineEditor
         private void hideStoryboard_Completed(object sender, EventArgs e)
         {
             // Collapsed rather than Hidden, so the popup takes no layout space while closed.
-            Visibility tempVisibility = Visibility.Collapsed;
-
-            // hide the popup
-            this.Visibility = tempVisibility;
+            this.Visibility = Visibility.Collapsed;
         }
 
         public void ShowPopup()
