@@ -212,14 +212,7 @@ namespace TimelineEditor
         #region Properties
 
         public delegate void SavedHandler(object sender);
-        private SavedHandler _savedHandlers;
-        public event SavedHandler SavedChanged
-        {
-            // With explicit accessors, handlers are held in _savedHandlers, which
-            // SavedPropertyChanged invokes directly.
-            add { _savedHandlers = (SavedHandler)Delegate.Combine(_savedHandlers, value); }
-            remove { _savedHandlers = (SavedHandler)Delegate.Remove(_savedHandlers, value); }
-        }
+        public event SavedHandler SavedChanged;
         public static readonly DependencyProperty SavedProperty =
           DependencyProperty.Register("IsSaved",
                                       typeof(bool),
@@ -233,8 +226,8 @@ namespace TimelineEditor
           DependencyPropertyChangedEventArgs e)
         {
             VKMProperties l = d as VKMProperties;
-            if (l != null && l._savedHandlers != null)
-                l._savedHandlers(l);
+            if (l != null && l.SavedChanged != null)
+                l.SavedChanged(l);
         }
         public bool IsSaved
         {
