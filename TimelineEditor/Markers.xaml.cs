@@ -134,8 +134,8 @@ namespace TimelineEditor
         {
             // Walks backwards so removing a child does not shift the indexes still to visit;
             // non-Dot children stay.
-            int CanvasCountCount = DotsParentCanvas.Children.Count - 1;
-            for (int ix = CanvasCountCount; ix >= 0; ix--)
+            int lastIndex = DotsParentCanvas.Children.Count - 1;
+            for (int ix = lastIndex; ix >= 0; ix--)
             {
                 if (DotsParentCanvas.Children[ix].GetType() == typeof(Dot))
                 {
@@ -164,8 +164,8 @@ namespace TimelineEditor
             Point p2 = e.GetPosition(DotsParentCanvas);
             // Hit-tests on the marker row (mid-height minus 6.5, the same top AddDot uses), not at
             // the click's Y, so a click anywhere in a column over a marker lands on it.
-            Point curCLick = new Point(p2.X, DotsParentCanvas.Height / 2 - 6.5);
-            HitTestResult htr = VisualTreeHelper.HitTest(DotsParentCanvas, curCLick);
+            Point rowPoint = new Point(p2.X, DotsParentCanvas.Height / 2 - 6.5);
+            HitTestResult htr = VisualTreeHelper.HitTest(DotsParentCanvas, rowPoint);
 
             if (htr != null)
             {

@@ -545,11 +545,11 @@ namespace TimelineEditor
                 // to it first.
                 Panel.SetZIndex(this.CurrentPDC, 101);
 
-                foreach (DotsContainer disPdc in this.DotContainersList)
+                foreach (DotsContainer otherPdc in this.DotContainersList)
                 {
-                    if (disPdc.Name != this.CurrentPDC.Name)
+                    if (otherPdc.Name != this.CurrentPDC.Name)
                     {
-                        Panel.SetZIndex(disPdc, 100);
+                        Panel.SetZIndex(otherPdc, 100);
                     }
                 }
             }
@@ -564,45 +564,45 @@ namespace TimelineEditor
                 // so later comparisons use the merged survivor.
                 for (int i = this.DotContainersList.Count - 1; i >= 0; i--)
                 {
-                    DotsContainer disPdc = this.DotContainersList[i];
-                    if (this.CurrentPDC.Name != disPdc.Name)
+                    DotsContainer otherPdc = this.DotContainersList[i];
+                    if (this.CurrentPDC.Name != otherPdc.Name)
                     {
                         // a|bc|d
-                        if (disPdc.LeftPosition > this.CurrentPDC.LeftPosition && disPdc.LeftPosition < this.CurrentPDC.RightPosition - 6.5 &&
-                            disPdc.RightPosition - 6.5 >= this.CurrentPDC.RightPosition - 6.5)
+                        if (otherPdc.LeftPosition > this.CurrentPDC.LeftPosition && otherPdc.LeftPosition < this.CurrentPDC.RightPosition - 6.5 &&
+                            otherPdc.RightPosition - 6.5 >= this.CurrentPDC.RightPosition - 6.5)
                         {
-                            this.MergePointDotContainers(this.CurrentPDC, disPdc);
-                            this.DotsParentCanvas.Children.Remove(disPdc);
+                            this.MergePointDotContainers(this.CurrentPDC, otherPdc);
+                            this.DotsParentCanvas.Children.Remove(otherPdc);
                         }
-                        else if (this.CurrentPDC.LeftPosition > disPdc.LeftPosition && this.CurrentPDC.LeftPosition < disPdc.RightPosition - 6.5 &&
-                            this.CurrentPDC.RightPosition - 6.5 > disPdc.RightPosition - 6.5)
+                        else if (this.CurrentPDC.LeftPosition > otherPdc.LeftPosition && this.CurrentPDC.LeftPosition < otherPdc.RightPosition - 6.5 &&
+                            this.CurrentPDC.RightPosition - 6.5 > otherPdc.RightPosition - 6.5)
                         {
-                            this.MergePointDotContainers(disPdc, this.CurrentPDC);
+                            this.MergePointDotContainers(otherPdc, this.CurrentPDC);
                             this.DotsParentCanvas.Children.Remove(this.CurrentPDC);
-                            this.CurrentPDC = disPdc;
+                            this.CurrentPDC = otherPdc;
                         }
-                        else if (this.CurrentPDC.LeftPosition <= disPdc.LeftPosition && this.CurrentPDC.RightPosition - 6.5 > disPdc.RightPosition - 6.5)
+                        else if (this.CurrentPDC.LeftPosition <= otherPdc.LeftPosition && this.CurrentPDC.RightPosition - 6.5 > otherPdc.RightPosition - 6.5)
                         {
-                            double leftNewPosition = disPdc.LeftPosition - this.CurrentPDC.LeftPosition;
-                            foreach (Dot pd in disPdc.DotsList)
+                            double leftNewPosition = otherPdc.LeftPosition - this.CurrentPDC.LeftPosition;
+                            foreach (Dot pd in otherPdc.DotsList)
                             {
                                 if (!this.IsExistDot(this.CurrentPDC, Canvas.GetLeft(pd) + leftNewPosition))
                                     this.AddDot(this.CurrentPDC, Canvas.GetLeft(pd) + leftNewPosition, pd.SliderValue);
                             }
 
-                            this.DotsParentCanvas.Children.Remove(disPdc);
+                            this.DotsParentCanvas.Children.Remove(otherPdc);
                         }
-                        else if (this.CurrentPDC.LeftPosition >= disPdc.LeftPosition && this.CurrentPDC.RightPosition - 6.5 <= disPdc.RightPosition - 6.5)
+                        else if (this.CurrentPDC.LeftPosition >= otherPdc.LeftPosition && this.CurrentPDC.RightPosition - 6.5 <= otherPdc.RightPosition - 6.5)
                         {
-                            double leftNewPosition = this.CurrentPDC.LeftPosition - disPdc.LeftPosition;
+                            double leftNewPosition = this.CurrentPDC.LeftPosition - otherPdc.LeftPosition;
                             foreach (Dot pd in this.CurrentPDC.DotsList)
                             {
-                                if (!this.IsExistDot(disPdc, Canvas.GetLeft(pd) + leftNewPosition))
-                                    this.AddDot(disPdc, Canvas.GetLeft(pd) + leftNewPosition, pd.SliderValue);
+                                if (!this.IsExistDot(otherPdc, Canvas.GetLeft(pd) + leftNewPosition))
+                                    this.AddDot(otherPdc, Canvas.GetLeft(pd) + leftNewPosition, pd.SliderValue);
                             }
 
                             this.DotsParentCanvas.Children.Remove(this.CurrentPDC);
-                            this.CurrentPDC = disPdc;
+                            this.CurrentPDC = otherPdc;
                         }
                     }
                 }
@@ -614,10 +614,10 @@ namespace TimelineEditor
         private void MergePointDotContainers(DotsContainer source, DotsContainer result)
         {
             // Example: source at left 0 with width 50 and result at left 30 with width 40 gives
-            // rQnewLeftPosition 20 and diffWidth 20, so source grows to 70 and reaches result's
+            // overlapWidth 20 and diffWidth 20, so source grows to 70 and reaches result's
             // right edge at 30 + 40.
-            double rQnewLeftPosition = Canvas.GetLeft(source) + source.DotsContainerCanvas.Width - Canvas.GetLeft(result);
-            double diffWidth = result.DotsContainerCanvas.Width - rQnewLeftPosition;
+            double overlapWidth = Canvas.GetLeft(source) + source.DotsContainerCanvas.Width - Canvas.GetLeft(result);
+            double diffWidth = result.DotsContainerCanvas.Width - overlapWidth;
 
             source.DotsContainerCanvas.Width = source.DotsContainerCanvas.Width + diffWidth;
             source.RightPosition = source.LeftPosition + source.DotsContainerCanvas.Width;
